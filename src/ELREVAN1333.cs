@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using FTD2XX_NET;
 
 namespace PriveTix
 {

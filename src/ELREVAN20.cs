@@ -1,3 +1,4 @@
+using FTD2XX_NET;
 using System;
 using System.Text;
 using System.Threading;

@@ -1,3 +1,4 @@
+using FTD2XX_NET;
 using System;
 
 namespace PriveTix
