@@ -117,11 +117,14 @@ namespace PriveTix
                             _device = ftdi_device_type;
                             break;
                         }
-                    // Only plain UART adapters are tried; MPSSE-capable parts are skipped. With
-                    // several adapters attached, EncoderConnected ends up reflecting the last
-                    // adapter tried, not the first one that answered.
+                    // Only plain UART adapters are tried; MPSSE-capable parts are skipped. The
+                    // search stops at the first adapter whose encoder answers.
                     if (_device.UART && !_device.MPSSE)
+                    {
                         EncoderConnected = Initialize(out ErrorMessage, ftdiDeviceList[ctr].SerialNumber, out ModelDatePresent);
+                        if (EncoderConnected)
+                            break;
+                    }
                 }
             }
             return EncoderConnected;

@@ -339,7 +339,7 @@ namespace PriveTix
                         throw new FTDIResources.FTDIException(FTDIstatus);
                     date_code = EEPROM_val.ToString("X2");
 
-                    FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_DATE_HI, out returnMsg, out EEPROM_val);
+                    FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_DATE_LO, out returnMsg, out EEPROM_val);
                     if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(FTDIstatus);
                     date_code += EEPROM_val.ToString("X2");

@@ -280,7 +280,7 @@ namespace PriveTix {
                                 // Only models whose name starts with "ELREVAN22" are matched, because
                                 // a device-variation value could be shared with other encoder
                                 // families.
-                                if (model.Model.Substring(0,5).Equals("ELREVAN22")) {
+                                if (model.Model.Substring(0,9).Equals("ELREVAN22")) {
                                     if (model.DeviceVariation.Equals(tempResponse, StringComparison.InvariantCultureIgnoreCase)) {
                                         ModelEEPROMClass = model;
                                         break;
