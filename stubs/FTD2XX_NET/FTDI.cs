@@ -35,9 +35,10 @@ namespace FTD2XX_NET
 
         public bool IsOpen { get { return adapter != null; } }
 
+        // Calls on a closed handle, or on an adapter no longer attached, fail.
         private FT_STATUS Opened(Action<Adapter> action = null)
         {
-            if (adapter == null)
+            if (adapter == null || !Hardware.Attached().Contains(adapter))
                 return FT_STATUS.FT_OTHER_ERROR;
             action?.Invoke(adapter);
             return FT_STATUS.FT_OK;
@@ -62,7 +63,7 @@ namespace FTD2XX_NET
         public FT_STATUS OpenBySerialNumber(string serialnumber)
         {
             adapter = Hardware.Attached().FirstOrDefault(a => a.SerialNumber == serialnumber);
-            return Opened(a => a.Open());
+            return adapter == null ? FT_STATUS.FT_DEVICE_NOT_FOUND : Opened(a => a.Open());
         }
 
         public FT_STATUS Close()
