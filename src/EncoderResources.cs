@@ -336,10 +336,11 @@ namespace PriveTix
             public int Residual { get; set; }
         }
 
+        /// <summary>
+        /// A track signal's mean and half peak-to-peak, in ADC counts.
+        /// </summary>
         public class WaveResults
         {
-            public int Minimum { get; set; }
-            public int Maximum { get; set; }
             public int Offset { get; set; }
             public int Amplitude { get; set; }
         }
@@ -368,10 +369,8 @@ namespace PriveTix
         {
             var results = new WaveResults();
             ErrorMessage = "";
-            results.Minimum = wave.Min();
-            results.Maximum = wave.Max();
             results.Offset = (int)Math.Round(wave.Average());
-            results.Amplitude = (results.Maximum - results.Minimum) / 2;
+            results.Amplitude = (wave.Max() - wave.Min()) / 2;
             if (results.Amplitude < MinimumWaveAmplitude)
                 ErrorMessage = "Signal amplitude too low: " + results.Amplitude;
             return results;

@@ -129,13 +129,15 @@ namespace PriveTix.Tests
         }
 
         [Fact]
-        public void Program_answers_with_the_connection_check_when_no_encoder_is_connected()
+        public void Program_checks_the_connection_and_stops_at_the_encrypted_image()
         {
             using (var encoder = new ELREVAN1131())
             {
                 Assert.False(encoder.Program(1024, 8, 0, out string message, false, "10"));
                 Assert.Equal("Error with serial connection.", message);
             }
+            using (var encoder = Connect("C1131:1131", "C1131"))
+                Assert.Throws<NotSupportedException>(() => encoder.Program(1024, 8, 0, out _, false, "10"));
         }
     }
 }

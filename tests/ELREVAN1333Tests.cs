@@ -103,13 +103,15 @@ namespace PriveTix.Tests
         }
 
         [Fact]
-        public void Program_answers_with_the_connection_check_when_no_encoder_is_connected()
+        public void Program_checks_the_connection_and_stops_at_the_encrypted_image()
         {
             using (var encoder = new ELREVAN1333())
             {
                 Assert.False(encoder.Program(4096, 4, 1, out string message, false, "10"));
                 Assert.Equal("Error with serial connection.", message);
             }
+            using (var encoder = Connect("C1333:1333", "C1333"))
+                Assert.Throws<NotSupportedException>(() => encoder.Program(4096, 4, 1, out _, false, "10"));
         }
     }
 }

@@ -100,7 +100,7 @@ namespace PriveTix.Tests
         }
 
         [Fact]
-        public void Program_answers_with_the_connection_check_when_no_encoder_is_connected()
+        public void Program_checks_the_connection_and_stops_at_the_encrypted_image()
         {
             using (var encoder = new ELREVAN2123())
             {
@@ -113,6 +113,8 @@ namespace PriveTix.Tests
                 Assert.False(encoder.Program(out string message, false, "10"));
                 Assert.Equal("", message);
             }
+            using (var encoder = Connect("C2123:2123", "C2123"))
+                Assert.Throws<NotSupportedException>(() => encoder.Program(out _, false, "10"));
         }
     }
 }

@@ -95,7 +95,7 @@ namespace PriveTix.Tests
         }
 
         [Fact]
-        public void Program_answers_with_the_connection_check_when_no_encoder_is_connected()
+        public void Program_checks_the_connection_and_stops_at_the_encrypted_image()
         {
             using (var encoder = new ELREVAN22())
             {
@@ -108,6 +108,8 @@ namespace PriveTix.Tests
                 Assert.False(encoder.Program(out string message, false, "10"));
                 Assert.Equal("", message);
             }
+            using (var encoder = Connect("C0022:22", "C0022"))
+                Assert.Throws<NotSupportedException>(() => encoder.Program(out _, false, "10"));
         }
     }
 }

@@ -17,7 +17,6 @@ namespace FTD2XX_NET
         {
             public FT_DEVICE Type;
             public string SerialNumber;
-            public string Description;
         }
 
         public class FT_XSERIES_EEPROM_STRUCTURE
@@ -56,7 +55,7 @@ namespace FTD2XX_NET
             if (devicelist.Length < attached.Count)
                 return FT_STATUS.FT_OTHER_ERROR;
             for (int i = 0; i < attached.Count; i++)
-                devicelist[i] = new FT_DEVICE_INFO_NODE { Type = attached[i].Type, SerialNumber = attached[i].SerialNumber, Description = attached[i].Description };
+                devicelist[i] = new FT_DEVICE_INFO_NODE { Type = attached[i].Type, SerialNumber = attached[i].SerialNumber };
             return FT_STATUS.FT_OK;
         }
 

@@ -5,7 +5,7 @@
 //   1131, 1333, 2123, 22, 2425   serial encoder of that family
 //   20                           SPI encoder behind an MPSSE adapter
 // Encoder options: blank (identity never written), flat (no signal on the wave tracks), pos=N (raw
-// 14-bit shaft position), turns=N. An adapter keeps its state for the life of the process.
+// 14-bit state position), turns=N. An adapter keeps its state for the life of the process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -65,10 +65,10 @@ namespace FTD2XX_NET
             else if (kind == "20")
             {
                 Type = FTDI.FT_DEVICE.FT_DEVICE_232H;
-                spiEncoder = new SpiEncoder(new Shaft(options));
+                spiEncoder = new SpiEncoder(new EncoderState(options));
             }
             else
-                serialEncoder = new SerialEncoder(kind, new Shaft(options));
+                serialEncoder = new SerialEncoder(kind, new EncoderState(options));
         }
 
         public void Open()
@@ -125,8 +125,8 @@ namespace FTD2XX_NET
         }
     }
 
-    // The encoder's shaft: a raw 14-bit position, the turn count, and the zero set on the encoder.
-    internal class Shaft
+    // The encoder's state: a raw 14-bit position, the turn count, and the zero set on the encoder.
+    internal class EncoderState
     {
         public int Raw = 0x0800;
         public int Turns = 5;
@@ -134,7 +134,7 @@ namespace FTD2XX_NET
         public bool Blank;
         public bool Flat;
 
-        public Shaft(string[] options)
+        public EncoderState(string[] options)
         {
             foreach (string option in options)
             {
@@ -177,19 +177,19 @@ namespace FTD2XX_NET
 
         private readonly string deviceID;
         private readonly byte[] eeprom;
-        private readonly Shaft shaft;
+        private readonly EncoderState state;
         private bool calibration;
         private bool acquired;
         private bool coarsePending;
 
-        public SerialEncoder(string family, Shaft shaft)
+        public SerialEncoder(string family, EncoderState state)
         {
             if (!factoryImages.ContainsKey(family))
                 throw new ArgumentException("Unknown device kind " + family);
             deviceID = family;
-            this.shaft = shaft;
+            this.state = state;
             eeprom = Hex(factoryImages[family].Replace(" ", ""));
-            if (shaft.Blank)
+            if (state.Blank)
                 foreach (int address in new[] { Model, Model + 1, DateCode, DateCode + 1, Factory, ProgramDate, ProgramDate + 1, Gui })
                     eeprom[address] = 0xFF;
         }
@@ -209,15 +209,15 @@ namespace FTD2XX_NET
                 case "r": calibration = acquired = false; return "";
                 case "z":
                     // The zero is stored and the encoder restarts.
-                    shaft.Zero = shaft.Raw;
-                    eeprom[Zero] = (byte)(shaft.Raw >> 8);
-                    eeprom[Zero + 1] = (byte)shaft.Raw;
+                    state.Zero = state.Raw;
+                    eeprom[Zero] = (byte)(state.Raw >> 8);
+                    eeprom[Zero + 1] = (byte)state.Raw;
                     calibration = false;
                     return "";
                 case "a": return HallSensors().ToString("X2");
                 // The 22 family reports the position from its own zero; the others report it raw.
-                case "p": return (deviceID == "22" ? shaft.Relative : shaft.Raw).ToString("X4");
-                case "n": return (shaft.Turns & 0x3FFF).ToString("X4");
+                case "p": return (deviceID == "22" ? state.Relative : state.Raw).ToString("X4");
+                case "n": return (state.Turns & 0x3FFF).ToString("X4");
                 case "q": acquired = calibration; return "";
                 case "v": return "";
                 case "y": return acquired ? "01" : "00";
@@ -246,7 +246,7 @@ namespace FTD2XX_NET
                     return "";
                 }
                 if (command.StartsWith("j"))
-                    return shaft.Sample(command.Substring(1, 2) == "03" ? 1 : 8, Convert.ToInt32(command.Substring(3, 2), 16) / 2).ToString("X4");
+                    return state.Sample(command.Substring(1, 2) == "03" ? 1 : 8, Convert.ToInt32(command.Substring(3, 2), 16) / 2).ToString("X4");
             }
             catch (FormatException)
             {
@@ -254,8 +254,8 @@ namespace FTD2XX_NET
             return "?";
         }
 
-        private int CoarseAtShaft { get { return shaft.Sample(1, shaft.Relative * 128 / 0x4000); } }
-        private int FineAtShaft { get { return shaft.Sample(8, shaft.Relative * 128 / 0x4000); } }
+        private int CoarseAtShaft { get { return state.Sample(1, state.Relative * 128 / 0x4000); } }
+        private int FineAtShaft { get { return state.Sample(8, state.Relative * 128 / 0x4000); } }
 
         // Port A carries the commutation sensors: U on bit 0, V on bit 7, W on bit 6. They step through
         // six sectors per pole pair; sector 0 (U=1, V=0, W=1) starts at the zero.
@@ -263,7 +263,7 @@ namespace FTD2XX_NET
         {
             int[] sectors = { 0x41, 0x01, 0x81, 0x80, 0xC0, 0x40 };
             int polePairs = Math.Max(1, eeprom[Poles] / 2);
-            return sectors[shaft.Relative * polePairs * 6 / 0x4000 % 6];
+            return sectors[state.Relative * polePairs * 6 / 0x4000 % 6];
         }
     }
 
@@ -276,13 +276,13 @@ namespace FTD2XX_NET
         private readonly byte[] eeprom = { 0x03, 0x03, 0x12, 0x34, 0x10, 0x30, 0x6F, 0xA2, 0x0B };
         private readonly Queue<byte> replies = new Queue<byte>();
         private readonly List<byte> frame = new List<byte>();
-        private readonly Shaft shaft;
+        private readonly EncoderState state;
         private bool calibration;
 
-        public SpiEncoder(Shaft shaft)
+        public SpiEncoder(EncoderState state)
         {
-            this.shaft = shaft;
-            if (shaft.Blank)
+            this.state = state;
+            if (state.Blank)
                 foreach (int address in new[] { 1, 2, 3, 4, 5, 6 })
                     eeprom[address] = 0xFF;
         }
@@ -295,10 +295,10 @@ namespace FTD2XX_NET
             else if (received == 0x3C)
                 calibration = true;
             else if (received == 0x50)
-                Queue(0x50, (byte)(shaft.Relative >> 8), (byte)shaft.Relative);
+                Queue(0x50, (byte)(state.Relative >> 8), (byte)state.Relative);
             else if (received == 0x5F)
             {
-                shaft.Zero = shaft.Raw;
+                state.Zero = state.Raw;
                 Queue(0x57);
             }
             if (frame.Count == 3)
