@@ -125,7 +125,8 @@ namespace FTD2XX_NET
         }
     }
 
-    // The encoder's state: a raw 14-bit position, the turn count, and the zero set on the encoder.
+    // What every encoder has: its shaft (a raw 14-bit position and the turn count), the zero set on it,
+    // and the options it was attached with.
     internal class EncoderState
     {
         public int Raw = 0x0800;
