@@ -5,7 +5,9 @@
 //   1131, 1333, 2123, 22, 2425   serial encoder of that family
 //   20                           SPI encoder behind an MPSSE adapter
 // Encoder options: blank (identity never written), flat (no signal on the wave tracks), pos=N (raw
-// 14-bit state position), turns=N. An adapter keeps its state for the life of the process.
+// 14-bit state position), turns=N, nozero (restarts on the zero command but keeps its old zero),
+// busy (SPI: answers NOP but never its EEPROM reads). An adapter keeps its state for the life of the
+// process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -134,6 +136,8 @@ namespace FTD2XX_NET
         public int Zero;
         public bool Blank;
         public bool Flat;
+        public bool NoZero;
+        public bool Busy;
 
         public EncoderState(string[] options)
         {
@@ -144,6 +148,8 @@ namespace FTD2XX_NET
                 if (pair[0] == "turns") Turns = int.Parse(pair[1]);
                 Blank |= option == "blank";
                 Flat |= option == "flat";
+                NoZero |= option == "nozero";
+                Busy |= option == "busy";
             }
         }
 
@@ -210,9 +216,12 @@ namespace FTD2XX_NET
                 case "r": calibration = acquired = false; return "";
                 case "z":
                     // The zero is stored and the encoder restarts.
-                    state.Zero = state.Raw;
-                    eeprom[Zero] = (byte)(state.Raw >> 8);
-                    eeprom[Zero + 1] = (byte)state.Raw;
+                    if (!state.NoZero)
+                    {
+                        state.Zero = state.Raw;
+                        eeprom[Zero] = (byte)(state.Raw >> 8);
+                        eeprom[Zero + 1] = (byte)state.Raw;
+                    }
                     calibration = false;
                     return "";
                 case "a": return HallSensors().ToString("X2");
@@ -305,7 +314,10 @@ namespace FTD2XX_NET
             if (frame.Count == 3)
             {
                 if (frame[0] == 0x52)
-                    Queue(0x52, frame[1] < eeprom.Length ? eeprom[frame[1]] : (byte)0xFF);
+                {
+                    if (!state.Busy)
+                        Queue(0x52, frame[1] < eeprom.Length ? eeprom[frame[1]] : (byte)0xFF);
+                }
                 else
                 {
                     if (calibration && frame[1] < eeprom.Length)
