@@ -101,29 +101,33 @@ namespace PriveTix
                     }
                 }
 
-                // Each setting stops at the first failure and leaves the device open but only
-                // partly configured.
+                // Each setting stops at the first failure and closes the device, so the next call
+                // opens and configures it again.
                 status = FTDIDevice.SetBaudRate(ProgrammingModuleResources.BaudRate);
                 if (status != FTDI.FT_STATUS.FT_OK)
                 {
+                    FTDIDevice.Close();
                     errorMessage = "FTDI Error: " + status.ToString();
                     return false;
                 }
                 status = FTDIDevice.SetDataCharacteristics(ProgrammingModuleResources.BitLength, ProgrammingModuleResources.StopBits, ProgrammingModuleResources.Parity);
                 if (status != FTDI.FT_STATUS.FT_OK)
                 {
+                    FTDIDevice.Close();
                     errorMessage = "FTDI Error: " + status.ToString();
                     return false;
                 }
                 status = FTDIDevice.SetFlowControl(ProgrammingModuleResources.FlowControl, ProgrammingModuleResources.Xon, ProgrammingModuleResources.Xoff);
                 if (status != FTDI.FT_STATUS.FT_OK)
                 {
+                    FTDIDevice.Close();
                     errorMessage = "FTDI Error: " + status.ToString();
                     return false;
                 }
                 status = FTDIDevice.SetTimeouts(ProgrammingModuleResources.ReadTimeout, ProgrammingModuleResources.WriteTimeout);
                 if (status != FTDI.FT_STATUS.FT_OK)
                 {
+                    FTDIDevice.Close();
                     errorMessage = "FTDI Error: " + status.ToString();
                     return false;
                 }
@@ -141,9 +145,6 @@ namespace PriveTix
 
             if (!OpenInitializeDevice(out errorMessage))
             {
-                // The message here reports the initial status rather than the open failure text,
-                // which this line replaces.
-                errorMessage = "FTDI Error: " + status.ToString();
                 return deviceType;
             }
 
@@ -163,7 +164,6 @@ namespace PriveTix
             errorMessage = "";
             if (!OpenInitializeDevice(out errorMessage))
             {
-                errorMessage = "FTDI Error: " + status.ToString();
                 return false;
             }
             string descriptionFromDevice;
@@ -211,7 +211,6 @@ namespace PriveTix
             string description = string.Empty;
             if (!OpenInitializeDevice(out errorMessage))
             {
-                errorMessage = "FTDI Error: " + status.ToString();
                 return description;
             }
             status = FTDIDevice.GetDescription(out description);
@@ -250,7 +249,6 @@ namespace PriveTix
 
             if (!OpenInitializeDevice(out errorMessage))
             {
-                errorMessage = "FTDI Error: " + status.ToString();
                 return false;
             }
 
@@ -258,7 +256,7 @@ namespace PriveTix
         }
 
         /// <summary>
-        /// Reads the user area without opening the device first; returns null on failure, otherwise
+        /// Opens the device if needed and reads the user area; returns null on failure, otherwise
         /// an EEPROM built from the first three bytes.
         /// </summary>
         private ProgrammingModuleResources.EEPROM GetEEPROM(out string errorMessage)
@@ -268,6 +266,10 @@ namespace PriveTix
             byte[] buffer = new byte[ProgrammingModuleResources.UserAccessSize];
             uint bytesRead = 0;
             ProgrammingModuleResources.EEPROM eeprom = null;
+            if (!OpenInitializeDevice(out errorMessage))
+            {
+                return eeprom;
+            }
             status = FTDIDevice.EEReadUserArea(buffer, ref bytesRead);
             if (status != FTDI.FT_STATUS.FT_OK)
             {
@@ -284,9 +286,10 @@ namespace PriveTix
             errorMessage = "";
 
             FTDI.FT_STATUS status = FTDI.FT_STATUS.FT_OTHER_ERROR;
-            // Reads EEPROM twice, so the user area is fetched from the device twice; for bytes
-            // 0x12 and 0x34 the result is "1234".
-            datecode = EEPROM.DateHi + EEPROM.DateLo;
+            // For bytes 0x12 and 0x34 the result is "1234"; a failed read gives "" and its message.
+            ProgrammingModuleResources.EEPROM eeprom = GetEEPROM(out errorMessage);
+            if (eeprom != null)
+                datecode = eeprom.DateHi + eeprom.DateLo;
             return datecode;
         }
 
@@ -302,6 +305,10 @@ namespace PriveTix
             ProgrammingModuleResources.EEPROM eepromFromDevice;
             byte[] writeArray = ProgrammingModuleResources.ConvertToUserAccessArray(eeprom, ProgrammingModuleResources.UserAccessSize);
 
+            if (!OpenInitializeDevice(out errorMessage))
+            {
+                return false;
+            }
             status = FTDIDevice.EEWriteUserArea(writeArray);
             if (status != FTDI.FT_STATUS.FT_OK)
             {
@@ -313,7 +320,7 @@ namespace PriveTix
             // back.
             if (eepromFromDevice == null || !errorMessage.Equals(""))
             {
-                errorMessage = "Error: " + status.ToString();
+                errorMessage = "Error: " + errorMessage;
                 return false;
             }
             // Compared as strings, so "a" written reads back as "0A" and fails; callers should
@@ -466,11 +473,11 @@ namespace PriveTix
             }
             while ((NumberOfBytesInRx < ExpectedBytes) && (TimeoutCounter++ < TimeoutCounterLimit));
 
-            // On timeout Response holds an error text but status is still the last poll result, so
-            // this can return true.
-            if (TimeoutCounter >= TimeoutCounterLimit)
+            // On timeout Response holds an error text and the call fails with that status.
+            if (TimeoutCounter > TimeoutCounterLimit)
             {
                 Response = "FTDI error: " + FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
+                status = FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
             }
             else
             {

@@ -69,7 +69,7 @@ namespace PriveTix.Tests
         [Fact]
         public void SetEEPROM_writes_the_user_area()
         {
-            var module = Open("U1PM:loopback", "U1PM");
+            var module = Open("U1PM:loopback U2PM:loopback", "U1PM");
             Assert.Equal("0000", module.DateCode);
             var eeprom = new ProgrammingModuleResources.EEPROM { DateHi = "12", DateLo = "34", RTS_CTS = "01" };
             Assert.True(module.SetEEPROM(out string message, eeprom), message);
@@ -79,6 +79,14 @@ namespace PriveTix.Tests
             eeprom.DateLo = "a";
             Assert.False(module.SetEEPROM(out message, eeprom));
             Assert.Equal("Values do not match!", message);
+
+            // A module not yet opened opens its adapter to write and to read the user area.
+            eeprom.DateLo = "78";
+            Assert.True(new ProgrammingModule("U2PM").SetEEPROM(out message, eeprom), message);
+            Assert.Equal("1278", new ProgrammingModule("U2PM").DateCode);
+            var absent = new ProgrammingModule("U9PM");
+            Assert.Equal("", absent.DateCode);
+            Assert.Equal("FTDI Error: FT_DEVICE_NOT_FOUND", absent.ErrorMessage);
         }
 
         [Fact]
