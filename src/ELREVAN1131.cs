@@ -30,7 +30,7 @@ namespace PriveTix
         /// <summary>
         /// Encoder model
         /// </summary>
-        public string Model { get { return ModelEEPROMClass.Model; } }
+        public string Model { get { return ModelEEPROMClass == null ? string.Empty : ModelEEPROMClass.Model; } }
         /// <summary>
         /// Resolution of Encoder
         /// </summary>
@@ -111,7 +111,7 @@ namespace PriveTix
         private void InitializeAllVariables()
         {
             // The -1 values and empty strings mean "not read yet", and "0000" is the blank date
-            // code that SetEEPROM can still split. Model stays unusable until ModelEEPROMClass is
+            // code that SetEEPROM can still split. Model stays empty until ModelEEPROMClass is
             // set by GetData or SetEEPROM.
             DateCode = "0000";
             ProgrammedRevision = string.Empty;
@@ -165,6 +165,7 @@ namespace PriveTix
             {
                 for (uint i = 0; i < devCount; i++)
                 {
+                    _device = FTDIResources.FT_DEVICE_TYPE_LIST[4];
                     foreach (FTDIResources.FT_DEVICE_TYPE dev in FTDIResources.FT_DEVICE_TYPE_LIST)
                     {
                         if (infoNode[i].Type.ToString().Equals(dev.FT_DEVICE_TYPE_NAME))
@@ -188,8 +189,10 @@ namespace PriveTix
                 }
             }
             // The reset always runs and takes the encoder out of calibration mode. Its message
-            // replaces earlier ones, including "No encoder found".
-            ResetEncoder(out ErrorMessage);
+            // is kept only when nothing before it reported one.
+            ResetEncoder(out string resetMessage);
+            if (ErrorMessage.Equals(""))
+                ErrorMessage = resetMessage;
             return EncoderConnected;
         }
 
@@ -207,8 +210,10 @@ namespace PriveTix
             EncoderConnected = FindEncoders(FTDI_Serial_Number, out ErrorMessage);
             if (EncoderConnected)
                 FoundModelDate = GetData(out ErrorMessage);
-            // As in the other overload, the final reset replaces ErrorMessage.
-            ResetEncoder(out ErrorMessage);
+            // As in the other overload, the final reset's message does not replace an earlier one.
+            ResetEncoder(out string resetMessage);
+            if (ErrorMessage.Equals(""))
+                ErrorMessage = resetMessage;
             return EncoderConnected;
         }
 
@@ -372,7 +377,7 @@ namespace PriveTix
 
             // A timeout is reported with the FT_EEPROM_READ_FAILED status and an empty response.
             // Callers must treat that status as "no reply".
-            if (counter >= TimeoutCounterLimit)
+            if (counter > TimeoutCounterLimit)
             {
                 Response = "";
                 ftStatus = FTD2XX_NET.FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
@@ -475,7 +480,7 @@ namespace PriveTix
             catch (Exception ex)
             {
                 EncoderConnected = false;
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = "Error with serial connection.";
@@ -525,6 +530,7 @@ namespace PriveTix
                     if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
                     response = EncoderResources.NormalizeStringResponse(response);
+                    ModelEEPROMClass = null;
                     foreach (EncoderResources.ModelEEPROMClass model in EncoderResources.ELREVANEncoderModelLookup)
                     {
                         if (model.MemoryValue.Equals(response))
@@ -649,7 +655,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     success = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -759,9 +765,10 @@ namespace PriveTix
                     try
                     {
                         bootloader.Start();
-                        // Standard output is drained before waiting, so a full pipe cannot block
-                        // the loader. Exit is then awaited for up to 30 s.
-                        bootloader.StandardOutput.ReadToEnd();
+                        // Standard output is drained in the background, so a full pipe cannot
+                        // block the loader. Exit is then awaited for up to 30 s; a loader still
+                        // running makes ExitCode throw.
+                        bootloader.StandardOutput.ReadToEndAsync();
                         bootloader.WaitForExit(30000);
                         result_code = bootloader.ExitCode;
                     }
@@ -773,13 +780,14 @@ namespace PriveTix
 
                     bootloader.Close();
 
-                    // A non-zero loader exit code is returned as the error message text.
+                    // A non-zero loader exit code is returned as the error message text. A loader
+                    // that could not be run or did not finish has already set ErrorMessage.
                     if (result_code != 0)
                     {
                         success = false;
                         ErrorMessage = result_code.ToString();
                     }
-                    else
+                    else if (ErrorMessage.Equals(""))
                     {
                         success = true;
                         ErrorMessage = "";
@@ -928,7 +936,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     success = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -1034,15 +1042,17 @@ namespace PriveTix
                 {
                     FTDIDevice.Close();
                     Thread.Sleep(EncoderResources.ELREVAN1131.DefaultSleepTime);
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;
                 }
-                // With complete set, the reset's message replaces any read error above.
+                // With complete set, the reset's message is kept only when the read reported none.
                 if (complete)
                 {
-                    ResetEncoder(out ErrorMessage);
+                    ResetEncoder(out string resetMessage);
+                    if (ErrorMessage.Equals(""))
+                        ErrorMessage = resetMessage;
                 }
             }
 
@@ -1128,13 +1138,15 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     pass = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Problem obtaining Ao";
                 }
-                // The reset always runs and replaces ErrorMessage, even when sampling failed.
-                ResetEncoder(out ErrorMessage);
+                // The reset always runs; its message is kept only when sampling reported none.
+                ResetEncoder(out string resetMessage);
+                if (ErrorMessage.Equals(""))
+                    ErrorMessage = resetMessage;
             }
             return output;
         }
@@ -1258,7 +1270,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     _inCalibMode = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;
@@ -1312,7 +1324,7 @@ namespace PriveTix
             catch (Exception ex)
             {
                 FTDIDevice.Close();
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = ex.Message;
@@ -1347,12 +1359,17 @@ namespace PriveTix
                     // Set_zero is followed by closing the port and waiting PowerOnTime, so the new
                     // zero is read back from a freshly started unit.
                     _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.Set_zero, ref response);
+                    if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+                        throw new FTDIResources.FTDIException(_ftdiStatus);
 
                     FTDIDevice.Close();
 
                     Thread.Sleep(EncoderResources.ELREVAN1131.PowerOnTime);
                     // The GetData and ResetEncoder messages overwrite each other, so only the last
-                    // one survives.
+                    // one survives. V and W are cleared first, so a reread that fails cannot pass
+                    // on the values of an earlier read.
+                    V = -1;
+                    W = -1;
                     GetData(out ErrorMessage);
                     ResetEncoder(out ErrorMessage);
                     // Zero is judged only by the hall-sector bits read back after the encoder
@@ -1363,7 +1380,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     zero_Success = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;
