@@ -20,7 +20,7 @@ namespace PriveTix
         #region Properties
 
         public string ProgrammedRevision { get; private set; }
-        public string Model { get { return ModelEEPROMClass.Model; } }
+        public string Model { get { return ModelEEPROMClass == null ? string.Empty : ModelEEPROMClass.Model; } }
         public int Resolution { get; private set; }
         public int Poles { get; private set; }
         public int Direction { get; private set; }
@@ -93,9 +93,8 @@ namespace PriveTix
             uint DeviceCount = 0;
             FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList;
 
-            // Used as the fallback when a device's type matches no entry in the list. Because it
-            // is never reset inside the loop, a non-matching device keeps the type found for the
-            // previous device.
+            // Used as the fallback when a device's type matches no entry in the list. It is reset
+            // for each device, so a non-matching device does not keep the previous device's type.
             FTDIResources.FT_DEVICE_TYPE _device = FTDIResources.FT_DEVICE_TYPE_LIST[4];
 
             _ftdiStatus = FTDIDevice.GetNumberOfDevices(ref DeviceCount);
@@ -111,6 +110,7 @@ namespace PriveTix
             {
                 for (uint ctr = 0; ctr < ftdiDeviceList.Length; ctr++)
                 {
+                    _device = FTDIResources.FT_DEVICE_TYPE_LIST[4];
                     foreach (FTDIResources.FT_DEVICE_TYPE ftdi_device_type in FTDIResources.FT_DEVICE_TYPE_LIST)
                         if (ftdiDeviceList[ctr].Type.ToString().Equals(ftdi_device_type.FT_DEVICE_TYPE_NAME))
                         {
@@ -145,7 +145,10 @@ namespace PriveTix
             if (EncoderConnected)
             {
                 FoundModelDate = GetData(out ErrorMessage);
-                ResetEncoder(out ErrorMessage);
+                // The reset's message is kept only when GetData reported none.
+                ResetEncoder(out string resetMessage);
+                if (ErrorMessage.Equals(""))
+                    ErrorMessage = resetMessage;
             }
 
             return EncoderConnected;
@@ -355,7 +358,7 @@ namespace PriveTix
 
             // FT_EEPROM_READ_FAILED is returned here to signal a timeout, not an EEPROM fault.
             // Callers cannot tell the two apart by status alone.
-            if (TimeoutCounter >= TimeoutCounterLimit)
+            if (TimeoutCounter > TimeoutCounterLimit)
             {
                 Response = "";
                 _ftdiStatus = FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
@@ -476,7 +479,7 @@ namespace PriveTix
             catch (Exception ex)
             {
                 EncoderConnected = false;
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = "Error with serial connection.";
@@ -525,14 +528,15 @@ namespace PriveTix
                     // Model is reused as the scratch buffer for every reply that follows. Only
                     // this first value is the model code.
                     Model = EncoderResources.NormalizeStringResponse(Model);
+                    // Cleared first, so a reply not found in the table does not leave an earlier
+                    // match in place.
+                    ModelEEPROMClass = null;
                     foreach (EncoderResources.ModelEEPROMClass encoderModel in EncoderResources.ELREVANEncoderModelLookup)
                         if (encoderModel.MemoryValue.Equals(Model))
                         {
                             ModelEEPROMClass = encoderModel;
                             break;
                         }
-                    // ModelEEPROMClass is only null when no model has ever matched. If the reply
-                    // is not found in the table, an earlier match stays in place.
                     if (ModelEEPROMClass == null)
                     {
                         noErrors = false;
@@ -646,7 +650,7 @@ namespace PriveTix
                     // Any exception, including a hex parse failure, marks the whole read as
                     // failed. Fields read before the failure keep their new values.
                     noErrors = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -754,9 +758,10 @@ namespace PriveTix
                     try
                     {
                         programmerProcess.Start();
-                        // Output is drained before waiting so that a full stdout pipe cannot stall
-                        // the child. The wait is capped at 30 s.
-                        ProgrammingOutput = programmerProcess.StandardOutput.ReadToEnd();
+                        // Output is drained in the background so that a full stdout pipe cannot
+                        // stall the child. The wait is capped at 30 s; a child still running makes
+                        // ExitCode throw.
+                        programmerProcess.StandardOutput.ReadToEndAsync();
                         programmerProcess.WaitForExit(30000);
                         ExitCode = programmerProcess.ExitCode;
                     }
@@ -770,13 +775,14 @@ namespace PriveTix
 
 
                     // A non-zero exit code is reported as the bare number in ErrorMessage. If the
-                    // process could not be started, ExitCode stays 0.
+                    // process could not be started or did not finish, ExitCode stays 0 and the
+                    // catch's message stands.
                     if (ExitCode != 0)
                     {
                         ProgrammedSuccessfully = false;
                         ErrorMessage = ExitCode.ToString();
                     }
-                    else
+                    else if (ErrorMessage.Equals(""))
                     {
                         ProgrammedSuccessfully = true;
                         ErrorMessage = "";
@@ -920,7 +926,7 @@ namespace PriveTix
             catch (Exception ex)
             {
                 noErrors = false;
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = "Error with serial connection.";
@@ -1006,15 +1012,16 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     pass = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Problem obtaining Ao";
                 }
 
-                // The reset always runs and overwrites ErrorMessage, so a capture error message
-                // does not survive this call.
-                ResetEncoder(out ErrorMessage);
+                // The reset always runs; its message is kept only when the capture reported none.
+                ResetEncoder(out string resetMessage);
+                if (ErrorMessage.Equals(""))
+                    ErrorMessage = resetMessage;
             }
 
             return Ao;
@@ -1083,7 +1090,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     _inCalibMode = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;
@@ -1132,7 +1139,7 @@ namespace PriveTix
             catch (Exception ex)
             {
                 FTDIDevice.Close();
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = ex.Message;
@@ -1160,13 +1167,18 @@ namespace PriveTix
                     }
                 
                     _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.Set_zero, ref receivedData);
+                    if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
+                        throw new FTDIResources.FTDIException(_ftdiStatus);
 
                     FTDIDevice.Close();
 
                     System.Threading.Thread.Sleep(EncoderResources.ELREVAN1333.PowerOnTime);
 
                     // The result is judged from the reread port bits. Success requires V == 0 and
-                    // W == 1. The status of the zero command itself is not checked.
+                    // W == 1. V and W are cleared first, so a reread that fails cannot pass on the
+                    // values of an earlier read.
+                    V = -1;
+                    W = -1;
                     GetData(out ErrorMessage);
                     
                     ResetEncoder(out ErrorMessage);
@@ -1176,7 +1188,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     noErrors = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;

@@ -47,12 +47,15 @@ namespace PriveTix.Tests
         [Fact]
         public void SetEEPROM_writes_an_identity_that_reads_back()
         {
-            TestHardware.Attach("W1333:1333:blank");
+            TestHardware.Attach("K1333:1333 W1333:1333:blank");
             using (var encoder = new ELREVAN1333())
             {
-                Assert.True(encoder.Initialize(out string message, "W1333", out bool identity), message);
+                // The model read from a programmed encoder must not stand in for the blank one's.
+                Assert.True(encoder.Initialize(out string message, "K1333", out _), message);
+                Assert.True(encoder.Initialize(out message, "W1333", out bool identity), message);
                 Assert.False(identity);
                 Assert.Equal("0000", encoder.DateCode);
+                Assert.Equal("", encoder.ToString());
 
                 Assert.False(encoder.SetEEPROM(out message, "ELREVAN9999", "07", "2512", "21"));
                 Assert.Equal("Encoder missing model number.", message);
