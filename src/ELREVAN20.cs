@@ -68,7 +68,7 @@ namespace PriveTix
             FTDI.FT_STATUS status;
             uint numDevices = 0;
             FTDI.FT_DEVICE_INFO_NODE[] FTDI_Devices;
-            // This is the default entry used before a device's type is matched against the list.
+            // This is the default entry used when a device's type matches nothing in the list.
             FTDIResources.FT_DEVICE_TYPE _deviceType = FTDIResources.FT_DEVICE_TYPE_LIST[4];
 
             status = FTDIDevice.GetNumberOfDevices(ref numDevices);
@@ -83,6 +83,7 @@ namespace PriveTix
                 
                 for (uint i = 0; i < numDevices; i++)
                 {
+                    _deviceType = FTDIResources.FT_DEVICE_TYPE_LIST[4];
                     foreach (var item in FTDIResources.FT_DEVICE_TYPE_LIST)
                     {
                         if (FTDI_Devices[i].Type.ToString().Equals(item.FT_DEVICE_TYPE_NAME))
@@ -140,6 +141,8 @@ namespace PriveTix
             // including the successful one. That gives the adapter time to settle.
             do
             {
+                // A handle left open by an earlier attempt or adapter is closed before reopening.
+                FTDIDevice.Close();
                 //Connect using FTDI libraries
                 status = OpenInitializeFTDIDevice(FTDISerialNumber);
 
@@ -173,7 +176,7 @@ namespace PriveTix
             FTDI.FT_STATUS FTDIstatus;
             String returnMsg;
 
-            if(SetCalibMode(out returnMsg))
+            if(SetCalibMode(out ErrorMessage))
             {
                 try
                 {
@@ -186,6 +189,8 @@ namespace PriveTix
                     
                     byte ByteToWrite, current_resolution_byte;
                     FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_RESOLUTION, out ErrorMessage, out current_resolution_byte);
+                    if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
+                        throw new FTDIResources.FTDIException(FTDIstatus);
 
                     // Only the low nibble holds the resolution code, so the upper four bits are
                     // kept. For example, a stored 0xA3 with a table code of 0x05 is written back
@@ -204,6 +209,8 @@ namespace PriveTix
                         throw new FTDIResources.FTDIException(FTDIstatus);
 
                     FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_CONTROL_DATA, out ErrorMessage, out current_resolution_byte);
+                    if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
+                        throw new FTDIResources.FTDIException(FTDIstatus);
                     // Bit 2 holds the direction, and the other bits are preserved. For example,
                     // 0x0B with direction 1 becomes 0x0F. Direction must be 0 or 1, because larger
                     // values shift into other bits.
@@ -216,7 +223,7 @@ namespace PriveTix
                 catch (Exception ex)
                 {
                     success = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -241,7 +248,7 @@ namespace PriveTix
             if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                 return FTDIstatus;
 
-            FTDIstatus = FTDIDevice.SetCharacters(EncoderResources.ELREVAN20.EventChar, EncoderResources.ELREVAN20.EnableErrorChar, EncoderResources.ELREVAN20.ErrorChar, EncoderResources.ELREVAN20.EnableErrorChar); ;
+            FTDIstatus = FTDIDevice.SetCharacters(EncoderResources.ELREVAN20.EventChar, EncoderResources.ELREVAN20.EnableEventChar, EncoderResources.ELREVAN20.ErrorChar, EncoderResources.ELREVAN20.EnableErrorChar); ;
             if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                 return FTDIstatus;
 
@@ -306,7 +313,8 @@ namespace PriveTix
                         throw new FTDIResources.FTDIException(FTDIstatus);
                     model_name = EEPROM_val.ToString("X2");
 
-                    //If no match found, use ELREVAN203
+                    //If no match found, use ELREVAN203. An earlier match is cleared first.
+                    ModelEEPROMClass = null;
                     foreach (var item in EncoderResources.ELREVANEncoderModelLookup)
                     {
                         // The model byte is matched as a two-digit hex string, ignoring case.
@@ -394,7 +402,7 @@ namespace PriveTix
                 catch(Exception ex)
                 {
                     success = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -533,7 +541,7 @@ namespace PriveTix
                     // The flag is cleared on any failure, so the next caller retries the full
                     // entry sequence.
                     _inCalibMode = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;
@@ -634,18 +642,19 @@ namespace PriveTix
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                     return FTDIstatus;
             } while(Response[0] != EncoderResources.ELREVAN20.EEPROM_RD && timeout++ < 50);
-            // The extra NOP that clocks the data out is sent only when the echo was seen.
-            // Otherwise memoryValue holds the last poll response, not EEPROM data.
-            if(timeout < 50)
+            // The extra NOP that clocks the data out is sent only when the echo was seen, on the
+            // last poll too. Without the echo the read fails and memoryValue stays byte.MaxValue.
+            if(timeout <= 50)
             {
                 //Send 3rd NOP to echo data back
                 FTDIstatus = FTDI_WriteRead(EncoderResources.ELREVAN20.NOP_A5, ref Response);
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                     return FTDIstatus;
             }
+            else
+                return FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
             
-            // Callers should check the returned status. This value is byte.MaxValue only if no
-            // transfer replaced it.
+            // Callers should check the returned status.
             memoryValue = Response[0];
             return FTDIstatus;
         }
@@ -708,8 +717,8 @@ namespace PriveTix
                     return FTDIstatus;
             } while (Response[0] != EncoderResources.ELREVAN20.RD_POS && timeout++ < 50);
 
-            //Read position
-            if (timeout < 50)
+            //Read position, also when the echo came on the last poll
+            if (timeout <= 50)
             {
                 FTDIstatus = FTDI_WriteRead(EncoderResources.ELREVAN20.NOP_A5, ref Response);
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
@@ -782,6 +791,9 @@ namespace PriveTix
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                     return FTDIstatus;
             } while (Response[0] != EncoderResources.ELREVAN20.EEPROM_WR && timeout++ < 50);
+            // A write the encoder never acknowledged fails.
+            if (timeout > 50)
+                return FTDI.FT_STATUS.FT_EEPROM_WRITE_FAILED;
 
             return FTDIstatus;
         }
@@ -812,9 +824,8 @@ namespace PriveTix
                     return FTDIstatus;
             } while (Response[0] != EncoderResources.ELREVAN20.EEPROM_WR && timeout++ < 50);
 
-            // Success needs the echo itself. The timeout counter alone is not enough, because the
-            // loop can end on its last pass.
-            if (timeout < 50 && Response[0] == EncoderResources.ELREVAN20.EEPROM_WR)
+            // Success needs the echo itself, which may come on the last poll.
+            if (timeout <= 50 && Response[0] == EncoderResources.ELREVAN20.EEPROM_WR)
                 pass = true;
 
             return FTDIstatus;

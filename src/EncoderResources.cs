@@ -193,6 +193,7 @@ namespace PriveTix
             public static int ConnectionAttemptsLimit { get { return 3; } }
             public static uint InTransferSize { get { return 4096; } }
             public static byte EventChar { get { return 0; } }
+            public static bool EnableEventChar { get { return false; } }
             public static bool EnableErrorChar { get { return false; } }
             public static byte ErrorChar { get { return 0; } }
             public static uint ReadTimeout { get { return 1000; } }

@@ -43,10 +43,12 @@ namespace PriveTix.Tests
         [Fact]
         public void A_blank_encoder_reports_its_data_missing()
         {
-            TestHardware.Attach("B0020:20:blank");
+            TestHardware.Attach("K0020:20 B0020:20:blank");
             using (var encoder = new ELREVAN20())
             {
-                Assert.True(encoder.Initialize(out string message, "B0020", out bool identity));
+                // The model read from a programmed encoder must not stand in for the blank one's.
+                Assert.True(encoder.Initialize(out string message, "K0020", out _), message);
+                Assert.True(encoder.Initialize(out message, "B0020", out bool identity));
                 Assert.False(identity);
                 Assert.Equal("EEPROM data missing. Datecode missing. ", message);
                 Assert.Equal("ELREVAN203", encoder.Model);
@@ -76,6 +78,12 @@ namespace PriveTix.Tests
                 Assert.True(encoder.Initialize(out message, "P0020", out _), message);
                 Assert.Equal(4096, encoder.QuadResolution);
                 Assert.Equal(1, encoder.Direction);
+            }
+            // An encoder that never answers its EEPROM reads gets nothing written back.
+            using (var encoder = Connect("Q0020:20:busy", "Q0020"))
+            {
+                Assert.False(encoder.Program(out string message, 4096, 1));
+                Assert.Equal("FTDI Error: FT_EEPROM_READ_FAILED", message);
             }
         }
     }
