@@ -36,7 +36,7 @@ namespace PriveTix
         {
             get
             {
-                return this.ModelEEPROMClass.Model;
+                return this.ModelEEPROMClass == null ? String.Empty : this.ModelEEPROMClass.Model;
             }
         }
         public string Protocol
@@ -125,9 +125,8 @@ namespace PriveTix
             UInt32 DeviceCount = 0;
             FTDI.FT_DEVICE_INFO_NODE[] deviceArray;
 
-            // Fallback entry used when a device's type matches no name in the list. It keeps its
-            // value from earlier iterations, so an unmatched device is judged by the last match
-            // found.
+            // Fallback entry used when a device's type matches no name in the list. It is reset
+            // for each device, so an unmatched device is not judged by the last match found.
             FTDIResources.FT_DEVICE_TYPE testDevice = FTDIResources.FT_DEVICE_TYPE_LIST[4];
 
             ftdiStatus = FTDIDevice.GetNumberOfDevices(ref DeviceCount);
@@ -144,6 +143,7 @@ namespace PriveTix
             {
                 for (uint i = 0; i < DeviceCount; i++)
                 {
+                    testDevice = FTDIResources.FT_DEVICE_TYPE_LIST[4];
                     foreach (FTDIResources.FT_DEVICE_TYPE dt in FTDIResources.FT_DEVICE_TYPE_LIST)
                     {
                         if (deviceArray[i].Type.ToString().Equals(dt.FT_DEVICE_TYPE_NAME))
@@ -295,7 +295,7 @@ namespace PriveTix
                 {
                     this.EncoderConnected = false;
                     FTDIDevice.Close();
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -347,8 +347,9 @@ namespace PriveTix
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
                     Protocol = EncoderResources.NormalizeStringResponse(Protocol);
 
-                    // Looks for the model by the code stored in EEPROM. If nothing matches,
-                    // ModelEEPROMClass keeps its previous value, which may be null on first use.
+                    // Looks for the model by the code stored in EEPROM. An earlier match is cleared
+                    // first, so if nothing matches the fallback below runs.
+                    this.ModelEEPROMClass = null;
                     foreach (EncoderResources.ModelEEPROMClass mat in EncoderResources.ELREVANEncoderModelLookup)
                     {
                         if (mat.MemoryValue.Equals(Protocol, StringComparison.InvariantCultureIgnoreCase))
@@ -463,7 +464,7 @@ namespace PriveTix
                 catch (System.Exception ex)//If you can't talk with the encoder this will throw an exception
                 {
                     Completed = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -506,7 +507,7 @@ namespace PriveTix
                 catch (System.Exception ex)
                 {
                     this._inCalibMode = false;
-                    if (ex.InnerException is FTDIResources.FTDIException)
+                    if (ex is FTDIResources.FTDIException)
                         ErrorMessage = "FTDI Error: " + ex.Message;
                     else
                         ErrorMessage = ex.Message;
@@ -561,7 +562,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 System.Threading.Thread.Sleep(EncoderResources.ELREVAN2123.DefaultSleepTime);
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = ex.Message;
@@ -619,7 +620,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 System.Threading.Thread.Sleep(EncoderResources.ELREVAN2123.DefaultSleepTime);
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = ex.Message;
@@ -677,7 +678,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 System.Threading.Thread.Sleep(EncoderResources.ELREVAN2123.DefaultSleepTime);
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = ex.Message;
@@ -707,10 +708,15 @@ namespace PriveTix
 
                     int currentZero; // Need to always get the current zero position which is X and set this value X+Y
 
+                    // The encoder is reset first, so the position is read and the zero set outside
+                    // calibration mode.
+                    ResetEncoder(out Response);
+
                     // The raw zero is rebuilt by adding the offset back onto the corrected
-                    // position, modulo 16384. GetPosition may reset the encoder and clear
-                    // calibration mode before this line runs.
-                    currentZero = (GetPosition(out Response) + this.ZeroOffset)%16384;
+                    // position, modulo 16384; a 12-bit position is first scaled back to 14 bits.
+                    currentZero = GetPosition(out Response);
+                    if (this.Resolution == 12) currentZero <<= 2;
+                    currentZero = (currentZero + this.ZeroOffset)%16384;
 
                     ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.Set_zero, ref Response);
                     if (ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(ftdiStatus);
@@ -722,9 +728,9 @@ namespace PriveTix
                     // Update zero offset from the encoder (also has to get model number after reset.. so just get data)
                     ZeroCompleted = this.GetData(out ErrorMessage);
 
-                    // Last second check...
-                    if (Enumerable.Contains(Enumerable.Range(currentZero - 5, currentZero + 5), this.ZeroOffset) & ZeroCompleted)
-                        ZeroCompleted = true;
+                    // Last second check: the new offset must lie within 5 counts of the expected zero.
+                    if (!Enumerable.Contains(Enumerable.Range(currentZero - 5, 11), this.ZeroOffset))
+                        ZeroCompleted = false;
 
                 }
                 else
@@ -738,7 +744,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 System.Threading.Thread.Sleep(EncoderResources.ELREVAN2123.DefaultSleepTime);
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = ex.Message;
@@ -870,7 +876,7 @@ namespace PriveTix
                 Thread.Sleep(EncoderResources.ELREVAN2123.DefaultSleepTime);
             } while (ReadArraySize < ExpectedBytes && i++ < TimeoutCounterLimit);
 
-            if (i >= TimeoutCounterLimit)
+            if (i > TimeoutCounterLimit)
             {
                 Response = "";
                 ftdiStatus = FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
@@ -1045,6 +1051,8 @@ namespace PriveTix
                 {
                     success = false;
                     ErrorMessage = "FTDI device wouldn't close";
+                    ELREVAN2123.AllowSerialSemaphore = true;
+                    File.Delete(HexFilePath);
                     return success;
                 }
             }
@@ -1077,9 +1085,9 @@ namespace PriveTix
                 try
                 {
                         process.Start();
-                        // All of stdout is read before waiting for exit, so a full output pipe
-                        // cannot block the child process.
-                        _ErrorMessage = process.StandardOutput.ReadToEnd();
+                        // Stdout is drained in the background while waiting for exit, so a full
+                        // output pipe cannot block the child process.
+                        process.StandardOutput.ReadToEndAsync();
                         // If the tool is still running after 30 s, reading ExitCode throws and
                         // lands in the catch below.
                         process.WaitForExit(30000);
@@ -1092,14 +1100,13 @@ namespace PriveTix
                 }
                 process.Close();
 
-                // ExitCode stays 0 when the catch ran, so a failure to start is still reported as
-                // success here.
+                // ExitCode stays 0 when the catch ran, so then the catch's message stands.
                 if (ExitCode != 0)
                 {
                     success = false;
                     ErrorMessage = ExitCode.ToString();
                 }
-                else
+                else if (ErrorMessage.Equals(""))
                 {
                     success = true;
                     ErrorMessage = "";
@@ -1203,7 +1210,7 @@ namespace PriveTix
             catch (System.Exception ex)
             {
                 success = false;
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = "Error with serial connection.";
@@ -1312,7 +1319,7 @@ namespace PriveTix
             catch (System.Exception ex)
             {
                 success = false;
-                if (ex.InnerException is FTDIResources.FTDIException)
+                if (ex is FTDIResources.FTDIException)
                     ErrorMessage = "FTDI Error: " + ex.Message;
                 else
                     ErrorMessage = "Error with serial connection.";
