@@ -16,7 +16,7 @@ namespace PriveTix {
         #region public members
 
         public string ProgrammedRevision { get; private set; }
-        public string Model { get { return ModelEEPROMClass.Model; } }
+        public string Model { get { return ModelEEPROMClass == null ? String.Empty : ModelEEPROMClass.Model; } }
         public string Protocol { get { return ModelEEPROMClass.Protocol; } }
         public string DeviceVariation { get { return ModelEEPROMClass.DeviceVariation; } }
         public int Resolution { get { return ModelEEPROMClass.AbsResolution; } }
@@ -80,8 +80,8 @@ namespace PriveTix {
             uint numdevs = 0;
             //make an array to hold the device information nodes returned from GetNumberOfDevices method (dependent on numdevs)
             FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList;
-            // This is a default for when no type name in the list matches. Because the variable is
-            // never reset, a chip that does not match keeps the previous chip's type.
+            // This is a default for when no type name in the list matches. It is reset for each
+            // chip, so a chip that does not match does not keep the previous chip's type.
             FTDIResources.FT_DEVICE_TYPE ftdiDeviceType = FTDIResources.FT_DEVICE_TYPE_LIST[4];
 
             ftdiStatus = FTDIDevice.GetNumberOfDevices(ref numdevs);
@@ -94,6 +94,7 @@ namespace PriveTix {
             ftdiStatus = FTDIDevice.GetDeviceList(ftdiDeviceList);
             if (ftdiStatus == FTDI.FT_STATUS.FT_OK) {
                 for (uint i = 0; i < numdevs; i++) {
+                    ftdiDeviceType = FTDIResources.FT_DEVICE_TYPE_LIST[4];
                     // The driver's device type is matched to the resource table by the enum's
                     // string name.
                     foreach (FTDIResources.FT_DEVICE_TYPE tempType in  FTDIResources.FT_DEVICE_TYPE_LIST) {
@@ -206,7 +207,7 @@ namespace PriveTix {
                     }
                 } catch (Exception e) {
                     EncoderConnected = false;
-                    if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                    if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                     else ErrorMessage = "Error with serial connection.";
                 }
             }
@@ -256,6 +257,8 @@ namespace PriveTix {
                     ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN22.EEPROM.EE_get_model, ref tempResponse);
                     if (ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(ftdiStatus);
                     tempResponse = EncoderResources.NormalizeStringResponse(tempResponse);
+                    // An earlier match is cleared first, so a code not in the table is caught below.
+                    ModelEEPROMClass = null;
                     foreach (EncoderResources.ModelEEPROMClass model in EncoderResources.ELREVANEncoderModelLookup) {
                         if (model.MemoryValue.Equals(tempResponse, StringComparison.InvariantCultureIgnoreCase)) {
                             ModelEEPROMClass = model;
@@ -340,7 +343,7 @@ namespace PriveTix {
 
                 } catch (Exception e) {
                     returnValue = false;
-                    if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                    if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                     else ErrorMessage = "Error with serial connection.";
                 }
             }
@@ -377,7 +380,7 @@ namespace PriveTix {
 
                 } catch (Exception e) {
                     _inCalibMode = false;
-                    if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                    if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                     else ErrorMessage = e.Message;
 
                 }
@@ -421,7 +424,7 @@ namespace PriveTix {
             } catch (Exception e) {
                 FTDIDevice.Close();
                 Thread.Sleep(EncoderResources.ELREVAN22.DefaultSleepTime);
-                if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                 else ErrorMessage = e.Message;
             }
             return returnValue;
@@ -463,7 +466,7 @@ namespace PriveTix {
             } catch (Exception e) {
                 FTDIDevice.Close();
                 Thread.Sleep(EncoderResources.ELREVAN22.DefaultSleepTime);
-                if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                 else ErrorMessage = e.Message;
             }
             return rawPosition;
@@ -507,7 +510,7 @@ namespace PriveTix {
             } catch (Exception e) {
                 FTDIDevice.Close();
                 Thread.Sleep(EncoderResources.ELREVAN22.DefaultSleepTime);
-                if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                 else ErrorMessage = e.Message;
             }
             return rawPosition;
@@ -550,7 +553,7 @@ namespace PriveTix {
                         // did not take, so success is withdrawn. The 14-bit window is 100 to 16300
                         // and the other window is 50 to 4050.
                         if (position >= 100 && position <= 16300 && this.Resolution == 14) returnValue = false;
-                        else if (position >= 50 && position <= 4050) returnValue = false;
+                        else if (position >= 50 && position <= 4050 && this.Resolution != 14) returnValue = false;
 
                     }
                 } else {
@@ -561,7 +564,7 @@ namespace PriveTix {
                 FTDIDevice.Close();
                 Thread.Sleep(EncoderResources.ELREVAN22.DefaultSleepTime);
 
-                if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                 else ErrorMessage = e.Message;
             }
             return returnValue;
@@ -665,9 +668,9 @@ namespace PriveTix {
             } while (numBytesAvailable<ExpectedBytes && timeoutCounter++ < TimeoutCounterLimit);
 
             // The loop ends either when enough bytes have arrived or when the counter passes the
-            // limit. Only the second case leaves timeoutCounter at or above TimeoutCounterLimit,
+            // limit. Only the second case leaves timeoutCounter above TimeoutCounterLimit,
             // so it is treated as a read failure.
-            if (timeoutCounter >= TimeoutCounterLimit) {
+            if (timeoutCounter > TimeoutCounterLimit) {
                 Response = "";
                 ftdiStatus = FTDI.FT_STATUS.FT_EEPROM_READ_FAILED;
             } else {
@@ -777,8 +780,7 @@ namespace PriveTix {
             }
             // While this flag is false, CheckConnection does no serial I/O. That stops other calls
             // from reopening the port while the bootloader process owns the COM port. Every exit
-            // after this point has to set it back to true; the early return for an adapter that
-            // would not close does not.
+            // after this point has to set it back to true.
             AllowSerialSemaphore = false;
             processExitCode = 0;
             ErrorMessage = "";
@@ -812,6 +814,8 @@ namespace PriveTix {
             if (FTDIDevice.IsOpen) {
                 returnValue = false;
                 ErrorMessage = "FTDI device wouldn't close";
+                AllowSerialSemaphore = true;
+                File.Delete(DecryptedHexPath);
                 return returnValue;
 
             }
@@ -831,9 +835,9 @@ namespace PriveTix {
 
                 try {
                     flashProcess.Start();
-                    // Standard output is read to the end before waiting. If the process is waited
-                    // on first and its output pipe fills up, the two processes can deadlock.
-                    tempString = flashProcess.StandardOutput.ReadToEnd();
+                    // Standard output is drained in the background while waiting. If nothing read
+                    // it and its output pipe filled up, the two processes could deadlock.
+                    flashProcess.StandardOutput.ReadToEndAsync();
                     // If the 30-second wait runs out, reading ExitCode throws because the process
                     // is still running. The catch then reports a bootloader failure.
                     flashProcess.WaitForExit(30000);
@@ -844,12 +848,12 @@ namespace PriveTix {
                 }
                 flashProcess.Close();
 
-                // If the process failed to start, processExitCode is still 0. In that case this
-                // check overwrites the earlier error and reports success.
+                // If the process failed to start or did not finish, processExitCode is still 0 and
+                // the catch's message stands.
                 if (processExitCode != 0) {
                     returnValue = false;
                     ErrorMessage = processExitCode.ToString();
-                } else {
+                } else if (ErrorMessage.Equals("")) {
                     returnValue = true;
                     ErrorMessage = "";
                 }
@@ -992,7 +996,7 @@ namespace PriveTix {
                 }
             } catch (Exception e) {
                 returnValue = false;
-                if (e.InnerException is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
+                if (e is FTDIResources.FTDIException) ErrorMessage = "FTDI Error: " + e.Message;
                 else ErrorMessage = "Error with serial connection.";
             }
 

@@ -34,10 +34,12 @@ namespace PriveTix.Tests
         [Fact]
         public void A_blank_encoder_is_identified_by_its_device_variation()
         {
-            TestHardware.Attach("B0022:22:blank");
+            TestHardware.Attach("K0022:22 B0022:22:blank");
             using (var encoder = new ELREVAN22())
             {
-                Assert.True(encoder.Initialize(out string message, "B0022", out bool identity));
+                // The model read from a programmed encoder must not stand in for the blank one's.
+                Assert.True(encoder.Initialize(out string message, "K0022", out _), message);
+                Assert.True(encoder.Initialize(out message, "B0022", out bool identity));
                 Assert.False(identity);
                 Assert.Equal("EEPROM data missing. Datecode missing. ", message);
                 Assert.Equal("ELREVAN22-12", encoder.Model);
