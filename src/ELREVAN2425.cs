@@ -28,9 +28,9 @@ namespace PriveTix
         /// <summary>
         /// Model, Protocol, DeviceVariation, Resolution, EncoderType and FileVersion read through
         /// ModelEEPROMClass, which stays null until GetData or SetEEPROM matches a lookup entry.
-        /// Reading them before that throws.
+        /// Model is empty before that; the others throw.
         /// </summary>
-        public string Model => ModelEEPROMClass.Model;
+        public string Model => ModelEEPROMClass == null ? string.Empty : ModelEEPROMClass.Model;
         public string Protocol => ModelEEPROMClass.Protocol;
         public string DeviceVariation => ModelEEPROMClass.DeviceVariation;
         public int Resolution => ModelEEPROMClass.AbsResolution;
@@ -196,7 +196,7 @@ namespace PriveTix
 
             // Timeout is reported as FT_EEPROM_READ_FAILED with an empty Response, so callers
             // cannot tell it apart from a real EEPROM error by status alone.
-            if (counter >= TimeoutCounterLimit)
+            if (counter > TimeoutCounterLimit)
             {
                 Response = "";
                 ftdiStatus = FT_STATUS.FT_EEPROM_READ_FAILED;
@@ -296,9 +296,8 @@ namespace PriveTix
             ModelDatePresent = false;
             FT_STATUS ftStatus;
             var ftDeviceCount = 0u;
-            // Fallback entry used when a device's type name matches nothing in the list. Each loop
-            // iteration also keeps the previous device's match, so an unmatched device is judged
-            // by stale capabilities.
+            // Fallback entry used when a device's type name matches nothing in the list. It is
+            // reset for each device, so an unmatched device is not judged by stale capabilities.
             FT_DEVICE_TYPE tempType = FT_DEVICE_TYPE_LIST[4];
             // The status is ignored here, so a failed count is handled the same as zero devices.
             ftStatus = FTDIDevice.GetNumberOfDevices(ref ftDeviceCount);
@@ -313,6 +312,7 @@ namespace PriveTix
             {
                 for (uint index = 0; index < ftDeviceCount; index++)
                 {
+                    tempType = FT_DEVICE_TYPE_LIST[4];
                     foreach (var tempType_Search in FT_DEVICE_TYPE_LIST)
                     {
                         if (ftDevice[index].Type.ToString().Equals(tempType_Search.FT_DEVICE_TYPE_NAME))
@@ -443,8 +443,8 @@ namespace PriveTix
                     if (!FTDIDevice.IsOpen)
                     {
                         _ftdiStatus = OpenInitializeFTDIDevice(FTDISerialNumber);
-                        // A bare Exception has no InnerException, so this path ends in the generic
-                        // serial-error message.
+                        // A bare Exception is not an FTDIException, so this path ends in the
+                        // generic serial-error message.
                         if (_ftdiStatus != FT_STATUS.FT_OK) throw new Exception();
                     }
                     _ftdiStatus = FTDI_WriteReadExisting(EEPROM.Term_mode, ref Response);
@@ -460,9 +460,7 @@ namespace PriveTix
                 {
                     EncoderConnected = false;
                     FTDIDevice.Close();
-                    // FTDIException is thrown directly, not wrapped, so this InnerException test
-                    // would not match it.
-                    if (e.InnerException is FTDIException)
+                    if (e is FTDIException)
                         ErrorMessage = "FTDI Error: " + e.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -509,7 +507,8 @@ namespace PriveTix
                     resBuilder = NormalizeStringResponse(resBuilder);
 
                     // The first lookup is by the stored model memory value. ModelEEPROMClass is
-                    // not cleared first, so a match from an earlier call survives a failed lookup.
+                    // cleared first, so a match from an earlier call does not survive a failed lookup.
+                    ModelEEPROMClass = null;
                     foreach (var temp_Class in ELREVANEncoderModelLookup)
                     {
                         if (temp_Class.MemoryValue.Equals(resBuilder, StringComparison.InvariantCultureIgnoreCase))
@@ -608,7 +607,7 @@ namespace PriveTix
                 catch (Exception e)
                 {
                     pass = false;
-                    if (e.InnerException is FTDIException)
+                    if (e is FTDIException)
                         ErrorMessage = "FTDI Error: " + e.Message;
                     else
                         ErrorMessage = "Error with serial connection.";
@@ -650,7 +649,7 @@ namespace PriveTix
                 catch (Exception e)
                 {
                     _inCalibMode = false;
-                    if (e.InnerException is FTDIException)
+                    if (e is FTDIException)
                         ErrorMessage = "FTDI Error: " + e.Message;
                     else
                         ErrorMessage = e.Message;
@@ -700,7 +699,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 Thread.Sleep(DefaultSleepTime);
-                if (e.InnerException is FTDIException)
+                if (e is FTDIException)
                     ErrorMessage = "FTDI Error: " + e.Message;
                 else
                     ErrorMessage = e.Message;
@@ -747,7 +746,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 Thread.Sleep(DefaultSleepTime);
-                if (e.InnerException is FTDIException)
+                if (e is FTDIException)
                     ErrorMessage = "FTDI Error: " + e.Message;
                 else
                     ErrorMessage = e.Message;
@@ -798,7 +797,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 Thread.Sleep(DefaultSleepTime);
-                if (e.InnerException is FTDIException)
+                if (e is FTDIException)
                     ErrorMessage = "FTDI Error: " + e.Message;
                 else
                     ErrorMessage = e.Message;
@@ -809,7 +808,8 @@ namespace PriveTix
         /// <summary>
         /// Runs the routine that sets the encoder zero position and save to EEPROM
         /// </summary>
-        /// <returns>True if the encoder data was read back after zeroing</returns>
+        /// <returns>True if the encoder data was read back after zeroing and the new zero is where the
+        /// position was</returns>
         public bool SetZero(out string ErrorMessage)
         {
             bool retBool = false;
@@ -827,19 +827,23 @@ namespace PriveTix
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
                     int old_zero;
+                    // The encoder is reset first, so the position is read and the zero set outside
+                    // calibration mode.
+                    ResetEncoder(out resBuilder);
                     // Converts the current zeroed position back to a raw count, which approximates
-                    // the offset the encoder should now store. GetPosition clears no state here
-                    // because _inCalibMode was already cleared above.
-                    old_zero = (GetPosition(out var _) + ZeroOffset) % 16384;
+                    // the offset the encoder should now store; a 12-bit position is first scaled
+                    // back to 14 bits.
+                    old_zero = GetPosition(out var _);
+                    if (Resolution == 12) old_zero <<= 2;
+                    old_zero = (old_zero + ZeroOffset) % 16384;
                     ftdiStatus = FTDI_WriteReadExisting(EEPROM.Set_zero, ref resBuilder);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     // As in ResetEncoder, the port is closed across the encoder restart.
                     FTDIDevice.Close();
                     Thread.Sleep(PowerOnTime);
                     retBool = GetData(out ErrorMessage);
-                    // This comparison cannot change the result: it only assigns true when retBool
-                    // is already true.
-                    if (Enumerable.Contains(Enumerable.Range(old_zero - 5, (old_zero + 5)), ZeroOffset) & retBool) retBool = true;
+                    // The new offset must lie within 5 counts of the expected zero.
+                    if (!Enumerable.Contains(Enumerable.Range(old_zero - 5, 11), ZeroOffset)) retBool = false;
                 }
                 else
                 {
@@ -851,7 +855,7 @@ namespace PriveTix
             {
                 FTDIDevice.Close();
                 Thread.Sleep(DefaultSleepTime);
-                if (e.InnerException is FTDIException)
+                if (e is FTDIException)
                     ErrorMessage = "FTDI Error: " + e.Message;
                 else
                     ErrorMessage = e.Message;
@@ -865,7 +869,7 @@ namespace PriveTix
         public override string ToString()
         {
             // Does serial I/O on every call and closes the port when there is no reply. Model
-            // throws if no model has been identified.
+            // is empty if no model has been identified.
             return CheckConnection(out var _, out var _) ? Model : "No encoder connected";
         }
 
@@ -944,12 +948,13 @@ namespace PriveTix
             {
                 var ftdiStatus = FTDIDevice.ResetPort();
                 Thread.Sleep(1000);
-                // This return leaves AllowSerialSemaphore false, which blocks CheckConnection
-                // afterwards.
+                // This return sets AllowSerialSemaphore back and deletes the decrypted image.
                 if (FTDIDevice.IsOpen)
                 {
                     retBool = false;
                     ErrorMessage = "FTDI device wouldn't close";
+                    AllowSerialSemaphore = true;
+                    File.Delete(decryptHexFilePath);
                     return retBool;
                 }
             }
@@ -978,9 +983,9 @@ namespace PriveTix
                 {
                     // run the bootloader
                     myProcess.Start();
-                    // Stdout is drained before waiting, so the tool cannot stall on a full pipe.
-                    // ReadToEnd itself only returns when the tool exits.
-                    string result = myProcess.StandardOutput.ReadToEnd();
+                    // Stdout is drained in the background, so the tool cannot stall on a full
+                    // pipe and the 30 second wait applies; a tool still running makes ExitCode throw.
+                    myProcess.StandardOutput.ReadToEndAsync();
                     myProcess.WaitForExit(30000); // wait 30 seconds
                     exitCode = myProcess.ExitCode;
                 }
@@ -991,14 +996,13 @@ namespace PriveTix
                 }
                 // close the bootloader and examine the result/set the error message
                 myProcess.Close();
-                // When Start throws, exitCode stays 0 and this branch reports success, overwriting
-                // the error message.
+                // When the catch ran, exitCode stays 0 and the catch's message stands.
                 if (exitCode != 0)
                 {
                     retBool = false;
                     ErrorMessage = exitCode.ToString();
                 }
-                else
+                else if (ErrorMessage.Equals(""))
                 {
                     retBool = true;
                     ErrorMessage = "";
@@ -1092,7 +1096,7 @@ namespace PriveTix
             catch (Exception e)
             {
                 retBool = false;
-                if (e.InnerException is FTDIException)
+                if (e is FTDIException)
                     ErrorMessage = "FTDI Error: " + e.Message;
                 else
                     ErrorMessage = "Error with serial connection.";
@@ -1185,7 +1189,7 @@ namespace PriveTix
             catch (Exception e)
             {
                 retBool = false;
-                if (e.InnerException is FTDIException)
+                if (e is FTDIException)
                     ErrorMessage = "FTDI Error: " + e.Message;
                 else
                     ErrorMessage = "Error with serial connection.";

@@ -36,10 +36,12 @@ namespace PriveTix.Tests
         [Fact]
         public void A_blank_encoder_is_identified_by_protocol_and_variation()
         {
-            TestHardware.Attach("B2425:2425:blank");
+            TestHardware.Attach("K2425:2425 B2425:2425:blank");
             using (var encoder = new ELREVAN2425())
             {
-                Assert.True(encoder.Initialize(out string message, "B2425", out bool identity));
+                // The model read from a programmed encoder must not stand in for the blank one's.
+                Assert.True(encoder.Initialize(out string message, "K2425", out _), message);
+                Assert.True(encoder.Initialize(out message, "B2425", out bool identity));
                 Assert.False(identity);
                 Assert.Equal("EEPROM data missing. Datecode missing. ", message);
                 Assert.Equal("ELREVAN2425-12", encoder.Model);
@@ -90,6 +92,9 @@ namespace PriveTix.Tests
                 Assert.Equal(0, encoder.GetPosition(out message));
                 Assert.Equal("", message);
             }
+            // An encoder that keeps its old zero fails the check of the new offset.
+            using (var encoder = Connect("Q2425:2425:nozero", "Q2425"))
+                Assert.False(encoder.SetZero(out _));
         }
 
         [Fact]
