@@ -674,7 +674,6 @@ namespace PriveTix
             string programmerArguments;
             string ELREVAN1333FirmwareFile;
             string loadableHexPath;
-            string ProgrammingOutput;
             Process programmerProcess;
             int ExitCode = 0;
             FTDI.FT_STATUS _ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;

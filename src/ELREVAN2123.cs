@@ -970,7 +970,7 @@ namespace PriveTix
 
         public bool Program(out string ErrorMessage, bool WriteEEPROM, string hexFile, string guiVersion, string rs485Address)
         {
-            string _ErrorMessage, _outputDirectory, _bootLoaderDirectory, _bootLoaderExe, _bootLoaderArgs, _loadablePath, _hexFilePath, Stdout;
+            string _outputDirectory, _bootLoaderDirectory, _bootLoaderExe, _bootLoaderArgs, _loadablePath, _hexFilePath, Stdout;
             bool success, argsPresent;
             Process process;
             int ExitCode = 0;
