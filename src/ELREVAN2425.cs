@@ -1,6 +1,5 @@
 using FTD2XX_NET;
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -78,7 +77,7 @@ namespace PriveTix
             InitializeAllVariables();
         }
 
-        #region Private Metods
+        #region Private Methods
         private void InitializeAllVariables()
         {
             ProgrammedRevision = string.Empty;
@@ -298,7 +297,7 @@ namespace PriveTix
             var ftDeviceCount = 0u;
             // Fallback entry used when a device's type name matches nothing in the list. It is
             // reset for each device, so an unmatched device is not judged by stale capabilities.
-            FT_DEVICE_TYPE tempType = FT_DEVICE_TYPE_LIST[4];
+            FT_DEVICE_TYPE deviceType = FT_DEVICE_TYPE_LIST[4];
             // The status is ignored here, so a failed count is handled the same as zero devices.
             ftStatus = FTDIDevice.GetNumberOfDevices(ref ftDeviceCount);
             if (ftDeviceCount == 0)
@@ -312,18 +311,18 @@ namespace PriveTix
             {
                 for (uint index = 0; index < ftDeviceCount; index++)
                 {
-                    tempType = FT_DEVICE_TYPE_LIST[4];
-                    foreach (var tempType_Search in FT_DEVICE_TYPE_LIST)
+                    deviceType = FT_DEVICE_TYPE_LIST[4];
+                    foreach (var listedType in FT_DEVICE_TYPE_LIST)
                     {
-                        if (ftDevice[index].Type.ToString().Equals(tempType_Search.FT_DEVICE_TYPE_NAME))
+                        if (ftDevice[index].Type.ToString().Equals(listedType.FT_DEVICE_TYPE_NAME))
                         {
-                            tempType = tempType_Search;
+                            deviceType = listedType;
                             break;
                         }
                     }
 
                     // Only plain UART-capable adapters without MPSSE are probed for an encoder.
-                    if (!tempType.UART || tempType.MPSSE) continue;
+                    if (!deviceType.UART || deviceType.MPSSE) continue;
                     // Stops at the first adapter that answers as an encoder. ErrorMessage keeps
                     // the last probe's message.
                     EncoderConnected = FindEncoders(ftDevice[index].SerialNumber, out ErrorMessage);
@@ -360,8 +359,8 @@ namespace PriveTix
         /// </summary>
         public bool FindEncoders(string FTDI_Serial_Number,out string ErrorMessage)
         {
-            string txBuff;
-            var resBuilder = string.Empty;
+            string calibMessage;
+            var response = string.Empty;
             var tries = 0;
             ErrorMessage = "";
             EncoderConnected = false;
@@ -388,14 +387,14 @@ namespace PriveTix
             }
 
             // The COM port name is recorded for the bootloader command line in Program.
-            operationStatus = FTDIDevice.GetCOMPort(out resBuilder);
-            ComPort = resBuilder;
+            operationStatus = FTDIDevice.GetCOMPort(out response);
+            ComPort = response;
             do
             {
-                if (SetCalibMode(out txBuff))
+                if (SetCalibMode(out calibMessage))
                 {
-                    operationStatus = FTDI_WriteReadExisting(string.Concat(EEPROM.EE_dev), ref resBuilder);
-                    if (NormalizeStringResponse(resBuilder).Equals(DeviceID))
+                    operationStatus = FTDI_WriteReadExisting(EEPROM.EE_dev, ref response);
+                    if (NormalizeStringResponse(response).Equals(DeviceID))
                         EncoderConnected = true;
                     else
                     {
@@ -419,7 +418,7 @@ namespace PriveTix
                         FTDIDevice.Close();
                         Thread.Sleep(DefaultSleepTime);
                     }
-                    ErrorMessage = "Problem setting calibration mode.\n" + txBuff;
+                    ErrorMessage = "Problem setting calibration mode.\n" + calibMessage;
                 }
             } while (tries++ < ConnectionAttemptsLimit && !EncoderConnected);
 
@@ -479,17 +478,16 @@ namespace PriveTix
         private bool GetData(out string ErrorMessage)
         {
             var ftdiStatus = FT_STATUS.FT_OTHER_ERROR;
-            string str;
-            string resBuilder = string.Empty;
-            string tempModel = string.Empty;
-            string tempDevVar = string.Empty;
+            string message;
+            string response = string.Empty;
+            string deviceVariation = string.Empty;
             bool pass = true;
 
             ErrorMessage = "";
             // Set before the reads so a failure partway leaves the unprogrammed marker.
             DateCode = "FFFF"; // fairly arbitrary, but it is the number the EEPROM will have when it has never been programmed.
 
-            if (SetCalibMode(out str))
+            if (SetCalibMode(out message))
             {
                 try
                 {
@@ -499,21 +497,21 @@ namespace PriveTix
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
 
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_rev, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_rev, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ProgrammedRevision = NormalizeStringResponse(resBuilder);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_model, ref resBuilder);
+                    ProgrammedRevision = NormalizeStringResponse(response);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_model, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    resBuilder = NormalizeStringResponse(resBuilder);
+                    response = NormalizeStringResponse(response);
 
                     // The first lookup is by the stored model memory value. ModelEEPROMClass is
                     // cleared first, so a match from an earlier call does not survive a failed lookup.
                     ModelEEPROMClass = null;
-                    foreach (var temp_Class in ELREVANEncoderModelLookup)
+                    foreach (var entry in ELREVANEncoderModelLookup)
                     {
-                        if (temp_Class.MemoryValue.Equals(resBuilder, StringComparison.InvariantCultureIgnoreCase))
+                        if (entry.MemoryValue.Equals(response, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            ModelEEPROMClass = temp_Class;
+                            ModelEEPROMClass = entry;
                             break;
                         }
                     }
@@ -526,51 +524,51 @@ namespace PriveTix
                         // other revision uses the newer one.
                         if (ProgrammedRevision.Equals("10") | ProgrammedRevision.Equals("0A") | ProgrammedRevision.Equals("0B") | ProgrammedRevision.Equals("0C") | ProgrammedRevision.Equals("0D"))
                         {
-                            ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_protocol_old, ref resBuilder);
+                            ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_protocol_old, ref response);
                         }
-                        else ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_protocol_new, ref resBuilder);
+                        else ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_protocol_new, ref response);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                        resBuilder = NormalizeStringResponse(resBuilder);
+                        response = NormalizeStringResponse(response);
 
-                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_device_variation, ref tempDevVar);
+                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_device_variation, ref deviceVariation);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                        tempDevVar = NormalizeStringResponse(tempDevVar);
+                        deviceVariation = NormalizeStringResponse(deviceVariation);
 
                         // Fallback: identify the model from protocol plus device variation. If
                         // this also misses, ModelEEPROMClass stays null and the next line throws,
                         // which lands in the catch.
-                        foreach (var temp_Class in ELREVANEncoderModelLookup)
+                        foreach (var entry in ELREVANEncoderModelLookup)
                         {
-                            if (temp_Class.Protocol.Equals(resBuilder, StringComparison.InvariantCultureIgnoreCase)
-                                && temp_Class.DeviceVariation.Equals(tempDevVar, StringComparison.InvariantCultureIgnoreCase))
+                            if (entry.Protocol.Equals(response, StringComparison.InvariantCultureIgnoreCase)
+                                && entry.DeviceVariation.Equals(deviceVariation, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                ModelEEPROMClass = temp_Class;
+                                ModelEEPROMClass = entry;
                                 break;
                             }
                         }
                     }
                     if (ModelEEPROMClass.EncoderType.Equals("B0"))
                     {
-                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_RS485_address, ref resBuilder);
+                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_RS485_address, ref response);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                        RS485Address = NormalizeStringResponse(resBuilder);
+                        RS485Address = NormalizeStringResponse(response);
                     }
                     if (ModelEEPROMClass.DeviceVariation == "05" || ModelEEPROMClass.DeviceVariation == "06")
                     {
-                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_datarate, ref resBuilder);
+                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_datarate, ref response);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                         // The data rate is parsed as hex and is read only for device variations
                         // "05" and "06".
-                        Datarate = Int32.Parse(NormalizeStringResponse(resBuilder), System.Globalization.NumberStyles.HexNumber);
+                        Datarate = Int32.Parse(NormalizeStringResponse(response), System.Globalization.NumberStyles.HexNumber);
                     }
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_date_code, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_date_code, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    DateCode = NormalizeStringResponse(resBuilder);
+                    DateCode = NormalizeStringResponse(response);
                     
                     // The zero-offset reply is waited on for at least 2 bytes, then parsed as hex.
-                    ftdiStatus = FTDI_WriteReadLength(EEPROM.EE_get_zero_offset, 2, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadLength(EEPROM.EE_get_zero_offset, 2, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ZeroOffset = Int32.Parse(NormalizeStringResponse(resBuilder),NumberStyles.HexNumber);
+                    ZeroOffset = Int32.Parse(NormalizeStringResponse(response),NumberStyles.HexNumber);
                     // An unprogrammed date code "FFFF" marks the read as incomplete and is stored
                     // as "0000".
                     if (DateCode.Equals("FFFF", StringComparison.InvariantCultureIgnoreCase))
@@ -580,21 +578,21 @@ namespace PriveTix
                         DateCode = "0000";
                     }
 
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_GUI, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_GUI, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    GUIVersion = NormalizeStringResponse(resBuilder);
+                    GUIVersion = NormalizeStringResponse(response);
 
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_factory, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_factory, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    Factory = NormalizeStringResponse(resBuilder);
+                    Factory = NormalizeStringResponse(response);
 
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_program_date, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_get_program_date, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    resBuilder = NormalizeStringResponse(resBuilder);
-                    ProgramDate = DecodeDateString(resBuilder, out str);
+                    response = NormalizeStringResponse(response);
+                    ProgramDate = DecodeDateString(response, out message);
                     // Revisions compare as hex numbers, so "0A" is below "10". A non-hex revision
                     // throws and lands in the catch.
-                    if (Int32.Parse(ProgrammedRevision,NumberStyles.HexNumber) < Int32.Parse(GetFileRevision(out str,ModelEEPROMClass.DefaultHexFile),NumberStyles.HexNumber))
+                    if (Int32.Parse(ProgrammedRevision,NumberStyles.HexNumber) < Int32.Parse(GetFileRevision(out message,ModelEEPROMClass.DefaultHexFile),NumberStyles.HexNumber))
                     {
                         UpdateAvailable = true;
                     }
@@ -626,7 +624,7 @@ namespace PriveTix
         private bool SetCalibMode(out string ErrorMessage)
         {
             var ftdiStatus = FT_STATUS.FT_OTHER_ERROR;
-            string resBuilder = string.Empty;
+            string response = string.Empty;
             ErrorMessage = "";
             if (!_inCalibMode)
             {
@@ -638,10 +636,10 @@ namespace PriveTix
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
                     // send termination mode
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Term_mode, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Term_mode, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     // send calibration mode
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Calib_mode, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Calib_mode, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     // if it passed, set the calibration flag
                     _inCalibMode = true;
@@ -667,7 +665,7 @@ namespace PriveTix
         {
             bool retBool = false;
             FT_STATUS ftdiStatus;
-            string resBuilder = string.Empty;
+            string response = string.Empty;
             ErrorMessage = string.Empty;
             // A reset leaves calibration mode, so the flag is cleared before anything is sent.
             _inCalibMode = false;
@@ -680,7 +678,7 @@ namespace PriveTix
                         ftdiStatus = OpenInitializeFTDIDevice(FTDISerialNumber);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Reset_enc, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Reset_enc, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     // The port is closed and the power-on time waited out before the reconnect
                     // check. The device restarts and the old handle may no longer be usable.
@@ -716,7 +714,7 @@ namespace PriveTix
             int retValue = 0;
             ErrorMessage = string.Empty;
             FT_STATUS ftdiStatus;
-            string resBuilder = string.Empty;
+            string response = string.Empty;
             try
             {
                 if (EncoderConnected)
@@ -729,10 +727,10 @@ namespace PriveTix
                         ftdiStatus = OpenInitializeFTDIDevice(FTDISerialNumber);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
-                    ftdiStatus = FTDI_WriteReadLength(EEPROM.Get_pos, 2, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadLength(EEPROM.Get_pos, 2, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    resBuilder = NormalizeStringResponse(resBuilder);
-                    retValue = Int32.Parse(resBuilder, NumberStyles.HexNumber);
+                    response = NormalizeStringResponse(response);
+                    retValue = Int32.Parse(response, NumberStyles.HexNumber);
                     // Keeps the 14 position bits and applies the stored zero, wrapping into
                     // 0..16383. Example: raw 100 with ZeroOffset 200 gives -100, then 16284. A
                     // 12-bit encoder then drops two bits, so 16284 becomes 4071.
@@ -765,8 +763,7 @@ namespace PriveTix
             ErrorMessage = string.Empty;
             short tempShort;
             FT_STATUS ftdiStatus;
-            string resBuilder = string.Empty;
-            BitArray tempBitArr = new BitArray(16);
+            string response = string.Empty;
             try
             {
                 if (EncoderConnected)
@@ -780,10 +777,10 @@ namespace PriveTix
                         // if we still didn't open it, return that
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
-                    ftdiStatus = FTDI_WriteReadLength(EEPROM.Get_turns, 2, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadLength(EEPROM.Get_turns, 2, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    resBuilder = NormalizeStringResponse(resBuilder);
-                    retValue = Int32.Parse(resBuilder, NumberStyles.HexNumber);
+                    response = NormalizeStringResponse(response);
+                    retValue = Int32.Parse(response, NumberStyles.HexNumber);
                     // Sign-extends the 14-bit turn count. The shift moves bit 13 into the short's
                     // sign bit, and the arithmetic shift back restores the magnitude. Example:
                     // 0x3FFF becomes 0xFFFC, which is -4 as a short and -1 after the shift.
@@ -814,7 +811,7 @@ namespace PriveTix
         {
             bool retBool = false;
             FT_STATUS ftdiStatus;
-            string resBuilder = string.Empty;
+            string response = string.Empty;
             ErrorMessage = string.Empty;
             _inCalibMode = false;
             try
@@ -829,14 +826,14 @@ namespace PriveTix
                     int old_zero;
                     // The encoder is reset first, so the position is read and the zero set outside
                     // calibration mode.
-                    ResetEncoder(out resBuilder);
+                    ResetEncoder(out response);
                     // Converts the current zeroed position back to a raw count, which approximates
                     // the offset the encoder should now store; a 12-bit position is first scaled
                     // back to 14 bits.
                     old_zero = GetPosition(out var _);
                     if (Resolution == 12) old_zero <<= 2;
                     old_zero = (old_zero + ZeroOffset) % 16384;
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Set_zero, ref resBuilder);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.Set_zero, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     // As in ResetEncoder, the port is closed across the encoder restart.
                     FTDIDevice.Close();
@@ -903,12 +900,12 @@ namespace PriveTix
             bool filesPresent = true;
             retBool = false;
 
-            // get the file version
-            var str = GetHashedHexFile(hexFile);
+            // get the stored (hashed) name of the hex file
+            var hashedHexFile = GetHashedHexFile(hexFile);
 
 
             // close will release the port
-            FT_STATUS operationStatus = FTDIDevice.GetCOMPort(out var resBuilder);
+            FT_STATUS operationStatus = FTDIDevice.GetCOMPort(out var portName);
             Thread.Sleep(50);
             operationStatus = FTDIDevice.StopInTask();
             Thread.Sleep(50);
@@ -916,10 +913,10 @@ namespace PriveTix
             Thread.Sleep(200);
 
 
-            var myPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            var currentDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             // Changes the process-wide current directory, which affects relative paths anywhere in
             // the host.
-            Directory.SetCurrentDirectory(myPath);
+            Directory.SetCurrentDirectory(currentDir);
             string[] necessaryFiles =
             {
                 Path.Combine("sqldrivers", "qsqlite4.dll"),
@@ -934,19 +931,19 @@ namespace PriveTix
             string bootLocation = "bootloader";
             // build the run details for the bootloader
             string exeFile = bootLocation + "\\An1310cl.exe";
-            string decryptHexLocation = string.Format("bootloader\\loadable.hex");
-            string hexFilePath = Path.Combine(myPath, ELREVAN2425_Hex_Location, str);
-            string decryptHexFilePath = Path.Combine(myPath, decryptHexLocation);
+            string decryptHexLocation = "bootloader\\loadable.hex";
+            string hexFilePath = Path.Combine(currentDir, ELREVAN2425_Hex_Location, hashedHexFile);
+            string decryptHexFilePath = Path.Combine(currentDir, decryptHexLocation);
             // The tool reads the decrypted image by its relative name "loadable.hex", from its
             // working directory.
             DecryptFile(hexFilePath, decryptHexFilePath, passPhrase, saltKey);
             // The tool is told to use the same baud rate as this library.
-            string exeArgument = "-d " + resBuilder + " -b " + BaudRate + " -p -m -v -r loadable.hex";
+            string exeArgument = "-d " + portName + " -b " + BaudRate + " -p -m -v -r loadable.hex";
 
             // make sure the port is closed first
             if (FTDIDevice.IsOpen)
             {
-                var ftdiStatus = FTDIDevice.ResetPort();
+                operationStatus = FTDIDevice.ResetPort();
                 Thread.Sleep(1000);
                 // This return sets AllowSerialSemaphore back and deletes the decrypted image.
                 if (FTDIDevice.IsOpen)
@@ -960,12 +957,12 @@ namespace PriveTix
             }
 
             // make sure all the stuff is there
-            foreach (string fix in necessaryFiles)
+            foreach (string file in necessaryFiles)
             {
-                if (!File.Exists(myPath + "\\" + bootLocation + "\\" + fix))
+                if (!File.Exists(currentDir + "\\" + bootLocation + "\\" + file))
                     filesPresent = false;
             }
-            if (!File.Exists(myPath + "\\" + decryptHexLocation)) filesPresent = false;
+            if (!File.Exists(currentDir + "\\" + decryptHexLocation)) filesPresent = false;
 
             // if everything's there, call the executable
 
@@ -989,7 +986,7 @@ namespace PriveTix
                     myProcess.WaitForExit(30000); // wait 30 seconds
                     exitCode = myProcess.ExitCode;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     retBool = false;
                     ErrorMessage = "Issue calling bootloader exe";
@@ -1021,7 +1018,7 @@ namespace PriveTix
                     // attempt to delete the decrypted file after use
                     File.Delete(decryptHexFilePath);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // do nothing... may have failed to decrypt
                 }
@@ -1059,14 +1056,14 @@ namespace PriveTix
         public bool SetEEPROMRS485(out string ErrorMessage, string GUI_ID, string rs485Address)
         {
             bool retBool;
-            string str = string.Empty;
-            string resBuilder = string.Empty;
+            string response = string.Empty;
+            string calibMessage = string.Empty;
             int tries = 0;
             FT_STATUS ftdiStatus = FT_STATUS.FT_OTHER_ERROR;
             retBool = false;
             ErrorMessage = "Error verifying programming";
             // This should put us into FAC mode
-            SetCalibMode(out resBuilder);
+            SetCalibMode(out calibMessage);
             try
             {
                 if (!FTDIDevice.IsOpen)
@@ -1081,13 +1078,13 @@ namespace PriveTix
                     // into the generic serial error.
                     if (EncoderType.Equals("B0"))
                     {
-                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_RS485_address + rs485Address, ref str);
+                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_RS485_address + rs485Address, ref response);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
 
                     // ResetEncoder leaves calibration mode, so the next attempt writes outside it
                     // because SetCalibMode is not called again.
-                    ResetEncoder(out str);
+                    ResetEncoder(out response);
                     // re-get the data from encoder
                     retBool = GetData(out ErrorMessage);
                     if (retBool) ErrorMessage = "";
@@ -1113,38 +1110,38 @@ namespace PriveTix
         public bool SetEEPROM(out string ErrorMessage, string model, string factory, string datecode, string gui_ID, string rs485Address)
         {
             bool retBool;
-            string str = string.Empty;
-            string resBuilder = string.Empty;
-            string tempMODEL = string.Empty;
-            string tempTYPE = string.Empty;
-            string tempNIST = string.Empty;
+            string response = string.Empty;
+            string calibMessage = string.Empty;
+            string modelNumber = string.Empty;
+            string encoderType = string.Empty;
+            string nistDate = string.Empty;
             int tries = 0;
             FT_STATUS ftdiStatus = FT_STATUS.FT_OTHER_ERROR;
             retBool = false;
             ErrorMessage = "Error verifying programming";
 
             // temporary hack to set the model like you want it to be set
-            foreach (ModelEEPROMClass temp_class in ELREVANEncoderModelLookup)
+            foreach (ModelEEPROMClass entry in ELREVANEncoderModelLookup)
             {
                 // Selecting the model also replaces ModelEEPROMClass before anything is written.
                 // An unknown model returns early and leaves the previous class in place.
-                if (temp_class.Model.Equals(model))
+                if (entry.Model.Equals(model))
                 {
-                    ModelEEPROMClass = temp_class;
-                    tempMODEL = ModelEEPROMClass.MemoryValue;
-                    tempTYPE = ModelEEPROMClass.EncoderType;
+                    ModelEEPROMClass = entry;
+                    modelNumber = ModelEEPROMClass.MemoryValue;
+                    encoderType = ModelEEPROMClass.EncoderType;
                     break;
                 }
             }
 
-            if (String.IsNullOrEmpty(tempMODEL))
+            if (String.IsNullOrEmpty(modelNumber))
             {
                 retBool = false;
                 ErrorMessage = "Encoder missing model number.";
 
                 return retBool;
             }
-            SetCalibMode(out resBuilder);
+            SetCalibMode(out calibMessage);
             try
             {
                 if (!FTDIDevice.IsOpen)
@@ -1155,28 +1152,28 @@ namespace PriveTix
 
                 while (tries++ < 3 & !retBool)
                 {
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_model + tempMODEL, ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_model + modelNumber, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_type + tempTYPE, ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_type + encoderType, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_date_code_hi + datecode.Substring(0, 2), ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_date_code_hi + datecode.Substring(0, 2), ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_date_code_lo + datecode.Substring(2, 2), ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_date_code_lo + datecode.Substring(2, 2), ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_factory + factory, ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_factory + factory, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     // The program date is written as two 2-character halves of this string, so it
                     // must be at least 4 characters long.
-                    tempNIST = GetNistDateToString(); //set to today's date
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_program_date_hi + tempNIST.Substring(0, 2), ref str);
+                    nistDate = GetNistDateToString(); //set to today's date
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_program_date_hi + nistDate.Substring(0, 2), ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_program_date_lo + tempNIST.Substring(2, 2), ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_program_date_lo + nistDate.Substring(2, 2), ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
-                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_GUI + gui_ID, ref str);
+                    ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_GUI + gui_ID, ref response);
                     if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     if (ModelEEPROMClass.EncoderType.Equals("B0"))
                     {
-                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_RS485_address + rs485Address, ref str);
+                        ftdiStatus = FTDI_WriteReadExisting(EEPROM.EE_set_RS485_address + rs485Address, ref response);
                         if (ftdiStatus != FT_STATUS.FT_OK) throw new FTDIException(ftdiStatus);
                     }
 
@@ -1209,41 +1206,41 @@ namespace PriveTix
             ErrorMessage = "";
             string revNum = "00";
             // gets the Exe directory
-            var str = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            var currentDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             var hexLocation = ELREVAN2425_Hex_Location;
             // the hex file actually sepecified in file
-            var str1 = GetHashedHexFile(HexFile);
+            var hexFilePath = GetHashedHexFile(HexFile);
 
             // where it is on the system
-            str1 = Path.Combine(str, hexLocation, str1);
+            hexFilePath = Path.Combine(currentDir, hexLocation, hexFilePath);
             // decrypted file location
-            var str2 = Path.Combine(str, hexLocation, "loadable.hex");
-            string[] file = null;
-            if (File.Exists(str1))
+            var decryptedHexFilePath = Path.Combine(currentDir, hexLocation, "loadable.hex");
+            string[] hexFileLines = null;
+            if (File.Exists(hexFilePath))
             {
-                DecryptFile(str1, str2, passPhrase, saltKey);
-                file = File.ReadAllLines(str2);
+                DecryptFile(hexFilePath, decryptedHexFilePath, passPhrase, saltKey);
+                hexFileLines = File.ReadAllLines(decryptedHexFilePath);
                 bool found = false;
                 int counter = 1;
                 try
                 {
-                    // counter starts at 1 and stops before file.Length, so line 0 is never
+                    // counter starts at 1 and stops before hexFileLines.Length, so line 0 is never
                     // checked.
-                    while (!found & counter < file.Length)
+                    while (!found & counter < hexFileLines.Length)
                     {
-                        var tempStr = file[file.Length - (counter++)];
-                        tempStr = tempStr.Substring(3, tempStr.Length - 3);
-                        if (tempStr.Substring(0, 8).Equals("00800007"))
+                        var line = hexFileLines[hexFileLines.Length - (counter++)];
+                        line = line.Substring(3, line.Length - 3);
+                        if (line.Substring(0, 8).Equals("00800007"))
                         {
-                            revNum = tempStr.Substring(8, 2);
+                            revNum = line.Substring(8, 2);
                             found = true;
                         }
 
                     }
 
-                    File.Delete(str2);
+                    File.Delete(decryptedHexFilePath);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // The early return skips the delete, so the decrypted copy stays on disk.
                     return "00";
