@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Diagnostics;
-using System.Collections;
 using System.Globalization;
 
 using FTD2XX_NET;
@@ -319,17 +318,17 @@ namespace PriveTix
         private Boolean GetData(out string ErrorMessage)
         {
             FTDI.FT_STATUS _ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
-            string Response;
-            string Protocol = String.Empty;
+            string calibMessage;
+            string Response = String.Empty;
             string DeviceVariation = String.Empty;
-            string GUI_ID = String.Empty;
+            string message = String.Empty;
             bool Completed = true;
 
             ErrorMessage = "";
             // FFFF is the value checked for below; it is replaced by 0000 and flagged as missing.
             this.DateCode = "FFFF";
 
-            if (this.SetCalibMode(out Response))
+            if (this.SetCalibMode(out calibMessage))
             {
                 try
                 {
@@ -339,22 +338,22 @@ namespace PriveTix
                         if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
                     }
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_rev, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_rev, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    this.ProgrammedRevision = EncoderResources.NormalizeStringResponse(Protocol);
+                    this.ProgrammedRevision = EncoderResources.NormalizeStringResponse(Response);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_model, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_model, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Protocol = EncoderResources.NormalizeStringResponse(Protocol);
+                    Response = EncoderResources.NormalizeStringResponse(Response);
 
                     // Looks for the model by the code stored in EEPROM. An earlier match is cleared
                     // first, so if nothing matches the fallback below runs.
                     this.ModelEEPROMClass = null;
-                    foreach (EncoderResources.ModelEEPROMClass mat in EncoderResources.ELREVANEncoderModelLookup)
+                    foreach (EncoderResources.ModelEEPROMClass entry in EncoderResources.ELREVANEncoderModelLookup)
                     {
-                        if (mat.MemoryValue.Equals(Protocol, StringComparison.InvariantCultureIgnoreCase))
+                        if (entry.MemoryValue.Equals(Response, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            this.ModelEEPROMClass = mat;
+                            this.ModelEEPROMClass = entry;
                             break;
                         }
                     }
@@ -374,24 +373,24 @@ namespace PriveTix
                             ProgrammedRevision.Equals("0D"))
                         {
                             // Relay 10,0A,0B,0C,0D don't have protocol setting in eeprom
-                            _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_protocol_old, ref Protocol);
+                            _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_protocol_old, ref Response);
                         }
                         else
-                            _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_protocol_new, ref Protocol);
+                            _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_protocol_new, ref Response);
 
                         if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                        Protocol = EncoderResources.NormalizeStringResponse(Protocol);
+                        Response = EncoderResources.NormalizeStringResponse(Response);
 
                         _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_device_variation, ref DeviceVariation);
                         if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
                         DeviceVariation = EncoderResources.NormalizeStringResponse(DeviceVariation);
 
-                        foreach (EncoderResources.ModelEEPROMClass mat in EncoderResources.ELREVANEncoderModelLookup)
+                        foreach (EncoderResources.ModelEEPROMClass entry in EncoderResources.ELREVANEncoderModelLookup)
                         {
-                            if (mat.Protocol.Equals(Protocol, StringComparison.InvariantCultureIgnoreCase) &&
-                                mat.DeviceVariation.Equals(DeviceVariation, StringComparison.InvariantCultureIgnoreCase))
+                            if (entry.Protocol.Equals(Response, StringComparison.InvariantCultureIgnoreCase) &&
+                                entry.DeviceVariation.Equals(DeviceVariation, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                this.ModelEEPROMClass = mat;
+                                this.ModelEEPROMClass = entry;
                                 break;
                             }
                         }
@@ -401,9 +400,9 @@ namespace PriveTix
                     // throws; the catch below turns that into an error.
                     if (this.ModelEEPROMClass.EncoderType.Equals("B0"))
                     {
-                        _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_RS485_address, ref Protocol);
+                        _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_RS485_address, ref Response);
                         if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                        this.RS485Address = EncoderResources.NormalizeStringResponse(Protocol);
+                        this.RS485Address = EncoderResources.NormalizeStringResponse(Response);
                     }
 
                     // Only variations 05 and 06 store a data rate; Datarate stays 0 for all
@@ -411,22 +410,22 @@ namespace PriveTix
                     if (this.ModelEEPROMClass.DeviceVariation == "05" ||
                         this.ModelEEPROMClass.DeviceVariation == "06" )
                     {
-                        _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_datarate, ref Protocol);
+                        _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_datarate, ref Response);
                         if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
                         // The value is parsed as hexadecimal; an empty or non-hex reply throws and
                         // lands in the catch.
-                        this.Datarate = Int32.Parse(EncoderResources.NormalizeStringResponse(Protocol), NumberStyles.HexNumber);
+                        this.Datarate = Int32.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber);
                     }
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_date_code, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_date_code, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    this.DateCode = EncoderResources.NormalizeStringResponse(Protocol);
+                    this.DateCode = EncoderResources.NormalizeStringResponse(Response);
 
                     // The zero offset is a fixed 2-byte reply, so a length read is used instead of
                     // reading whatever is in the buffer.
-                    _ftdiStatus = FTDI_WriteReadLength(EncoderResources.ELREVAN2123.EEPROM.EE_get_zero_offset, 2, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadLength(EncoderResources.ELREVAN2123.EEPROM.EE_get_zero_offset, 2, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    this.ZeroOffset = Int32.Parse(EncoderResources.NormalizeStringResponse(Protocol), NumberStyles.HexNumber);
+                    this.ZeroOffset = Int32.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber);
 
                     // Check for and correct if datecode is missing.
 
@@ -437,22 +436,22 @@ namespace PriveTix
                         DateCode = "0000";
                     }
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_GUI, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_GUI, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    this.GUIVersion = EncoderResources.NormalizeStringResponse(Protocol);
+                    this.GUIVersion = EncoderResources.NormalizeStringResponse(Response);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_factory, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_factory, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    this.Factory = EncoderResources.NormalizeStringResponse(Protocol);
+                    this.Factory = EncoderResources.NormalizeStringResponse(Response);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_program_date, ref Protocol);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN2123.EEPROM.EE_get_program_date, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Protocol = EncoderResources.NormalizeStringResponse(Protocol);
+                    Response = EncoderResources.NormalizeStringResponse(Response);
 
-                    this.ProgramDate = EncoderResources.DecodeDateString(Protocol, out GUI_ID);
+                    this.ProgramDate = EncoderResources.DecodeDateString(Response, out message);
 
                     //Determine if there is a newer firmware version.
-                    if (Int32.Parse(this.ProgrammedRevision, NumberStyles.HexNumber) < Int32.Parse(ELREVAN2123.GetFileRevision(out GUI_ID, this.ModelEEPROMClass.DefaultHexFile), NumberStyles.HexNumber))
+                    if (Int32.Parse(this.ProgrammedRevision, NumberStyles.HexNumber) < Int32.Parse(ELREVAN2123.GetFileRevision(out message, this.ModelEEPROMClass.DefaultHexFile), NumberStyles.HexNumber))
                     {
                         this.UpdateAvailable = true;
                     }
@@ -547,8 +546,7 @@ namespace PriveTix
                     // reconnecting.
                     FTDIDevice.Close();
                     System.Threading.Thread.Sleep(EncoderResources.ELREVAN2123.PowerOnTime);
-                    FTDI.FT_STATUS _ftdiStatus;
-                    connectionEstablished = this.CheckConnection(out ErrorMessage, out _ftdiStatus);
+                    connectionEstablished = this.CheckConnection(out ErrorMessage, out _);
                 }
                 else
                 {
@@ -586,8 +584,7 @@ namespace PriveTix
                     // encoder is reset first whenever this object believes it is in that mode.
                     if (_inCalibMode)
                     { // Position will always be absolute igoring turns
-                        string DoesnMatter;
-                        ResetEncoder(out DoesnMatter);
+                        ResetEncoder(out _);
                     }
 
                     if (!FTDIDevice.IsOpen)
@@ -637,7 +634,6 @@ namespace PriveTix
             FTDI.FT_STATUS ftdiStatus;
             string Response = String.Empty;
 
-            BitArray bitArray = new BitArray(16); // To prepare for finding the sign of response string
 
             try
             {
@@ -647,8 +643,7 @@ namespace PriveTix
                     // reading turns.
                     if (this._inCalibMode)
                     { // Position will always be absolute igoring turns
-                        string DoesnMatter;
-                        ResetEncoder(out DoesnMatter);
+                        ResetEncoder(out _);
                     }
 
                     if (!FTDIDevice.IsOpen)
@@ -970,8 +965,8 @@ namespace PriveTix
 
         public bool Program(out string ErrorMessage, bool WriteEEPROM, string hexFile, string guiVersion, string rs485Address)
         {
-            string _outputDirectory, _bootLoaderDirectory, _bootLoaderExe, _bootLoaderArgs, _loadablePath, _hexFilePath, Stdout;
-            bool success, argsPresent;
+            string _outputDirectory, _bootLoaderDirectory, _bootLoaderExe, _bootLoaderArgs, _loadablePath, _hexFilePath, message;
+            bool success, filesPresent;
             Process process;
             int ExitCode = 0;
 
@@ -983,10 +978,10 @@ namespace PriveTix
 
             // Flashing starts only when the encoder answers. The serial check is turned off
             // afterwards so other calls leave the port to the bootloader.
-            if (!CheckConnection(out Stdout, out _ftdiStatus))
+            if (!CheckConnection(out message, out _ftdiStatus))
             {
                 success = false;
-                ErrorMessage = Stdout;
+                ErrorMessage = message;
                 ELREVAN2123.AllowSerialSemaphore = true;
                 return success;
             }
@@ -994,7 +989,7 @@ namespace PriveTix
             ELREVAN2123.AllowSerialSemaphore = false;
             ExitCode = 0;
             ErrorMessage = "";
-            argsPresent = true;
+            filesPresent = true;
             success = false;
 
             // Ensures we decrypt to the correct hex file
@@ -1015,7 +1010,7 @@ namespace PriveTix
             // The working directory is set to the program's folder so the relative bootloader
             // paths below resolve from there.
             Directory.SetCurrentDirectory(_outputDirectory);
-            string[] executables = {@"sqldrivers\qsqlite4.dll",
+            string[] requiredFiles = {@"sqldrivers\qsqlite4.dll",
                                             @"AN1310cl.exe",
                                             @"devices.db",
                                             @"libgcc_s_dw2-1.dll",
@@ -1024,7 +1019,7 @@ namespace PriveTix
                                             @"QtSql4.dll"};
             _bootLoaderDirectory = "bootloader"; //Not from the constructor because it may change in the future
             _bootLoaderExe = _bootLoaderDirectory + "\\An1310cl.exe";
-            _loadablePath = String.Format("bootloader\\loadable.hex");
+            _loadablePath = "bootloader\\loadable.hex";
 
             // Decrypt the correct hex file into the loadable hex before trying to flash
             string EncryptedHexFile = Path.Combine(_outputDirectory,
@@ -1060,19 +1055,19 @@ namespace PriveTix
 
             // Every listed runtime file must exist in the bootloader folder, and the decrypted
             // image too, or flashing is skipped.
-            foreach (String file in executables)
+            foreach (String file in requiredFiles)
             {
                 if (!File.Exists(_outputDirectory + "\\" + _bootLoaderDirectory + "\\" + file))
-                    argsPresent = false;
+                    filesPresent = false;
             }
 
             //Ensure the hex file is present and decrypted
             if (!File.Exists(_outputDirectory + "\\" + _loadablePath))
-                argsPresent = false;
+                filesPresent = false;
             
 
             // Check for programming files
-            if (argsPresent)
+            if (filesPresent)
             {
                 //Generate process for bootloader
                 process = new Process();
@@ -1143,7 +1138,7 @@ namespace PriveTix
             else if (success)
             {
                 //Just in case the encoder has to get reset (was not done during set eeprom....)
-                this.GetData(out Stdout);
+                this.GetData(out message);
             }
 
             return success;
@@ -1173,14 +1168,14 @@ namespace PriveTix
 
             bool success;
             string Response = String.Empty;
-            string Stdout = String.Empty;
+            string message = String.Empty;
             int loops = 0;
             FTDI.FT_STATUS ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
 
             success = false;
             ErrorMessage = "Error verifying programming";
 
-            this.SetCalibMode(out Stdout);
+            this.SetCalibMode(out message);
 
             try
             {
@@ -1201,7 +1196,7 @@ namespace PriveTix
                         if (ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(ftdiStatus);
                     }
 
-                    ResetEncoder(out Stdout);
+                    ResetEncoder(out message);
                     success = this.GetData(out ErrorMessage);
                     if(success)
                         ErrorMessage = "";
@@ -1229,7 +1224,7 @@ namespace PriveTix
         {
             bool success;
             string Response = String.Empty;
-            string Stdout = String.Empty;
+            string message = String.Empty;
             string modelNumber = String.Empty;
             string encoderType = String.Empty;
 
@@ -1242,11 +1237,11 @@ namespace PriveTix
 
             // The model name picks the lookup entry. An unknown name leaves modelNumber empty, and
             // the method returns before anything is written.
-            foreach(EncoderResources.ModelEEPROMClass mclass in EncoderResources.ELREVANEncoderModelLookup)
+            foreach(EncoderResources.ModelEEPROMClass entry in EncoderResources.ELREVANEncoderModelLookup)
             {
-                if (mclass.Model.Equals(model))
+                if (entry.Model.Equals(model))
                 {
-                    this.ModelEEPROMClass = mclass;
+                    this.ModelEEPROMClass = entry;
                     modelNumber = this.ModelEEPROMClass.MemoryValue;
                     encoderType = this.ModelEEPROMClass.EncoderType;
                     break;
@@ -1260,7 +1255,7 @@ namespace PriveTix
                 return success;
             }
 
-            this.SetCalibMode(out Stdout);
+            this.SetCalibMode(out message);
 
             try
             {
@@ -1310,7 +1305,7 @@ namespace PriveTix
                     
                     // The reset clears calibration mode and GetData puts it back, so the next try
                     // writes in calibration mode again.
-                    ResetEncoder(out Stdout);
+                    ResetEncoder(out message);
                     success = this.GetData(out ErrorMessage);
                     if(success)
                         ErrorMessage = "";
@@ -1345,15 +1340,15 @@ namespace PriveTix
             _hexPath = Path.Combine(CurrentDirectory,
                                     _hexDirectory,
                                     _hexPath);
-            string _TestPath = Path.Combine(CurrentDirectory,
+            string _loadablePath = Path.Combine(CurrentDirectory,
                                   _hexDirectory,
                                   "loadable.hex");
 
             if (File.Exists(_hexPath))
             {
-                CryptoResources.DecryptFile(_hexPath, _TestPath, EncoderResources.passPhrase, EncoderResources.saltKey);
+                CryptoResources.DecryptFile(_hexPath, _loadablePath, EncoderResources.passPhrase, EncoderResources.saltKey);
 
-                String[] Lines = File.ReadAllLines(_TestPath);
+                String[] Lines = File.ReadAllLines(_loadablePath);
                 bool found = false;
                 int line = 1;
 
@@ -1376,7 +1371,7 @@ namespace PriveTix
                     }
                     // The decrypted copy is deleted only when the scan finishes; on an exception
                     // it stays, and "00" is returned.
-                    File.Delete(_TestPath); // Always delete the file we wrote
+                    File.Delete(_loadablePath); // Always delete the file we wrote
                 }
                 catch (Exception) 
                 { 
