@@ -104,7 +104,7 @@ namespace PriveTix
                 return EncoderConnected;
             }
 
-            ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[(int)DeviceCount];
+            ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[DeviceCount];
             _ftdiStatus = FTDIDevice.GetDeviceList(ftdiDeviceList);
             if (_ftdiStatus == FTDI.FT_STATUS.FT_OK)
             {
@@ -500,8 +500,8 @@ namespace PriveTix
         {
             FTDI.FT_STATUS _ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
             string ReceivedData;
-            string Model = string.Empty;
-            string Errors = string.Empty;
+            string Response = string.Empty;
+            string StoredErrors = string.Empty;
             string BlockingErrors = string.Empty;
             int portAInt;
             bool noErrors = true;
@@ -522,17 +522,17 @@ namespace PriveTix
                     }
 
                     //read model
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_model, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_model, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    // Model is reused as the scratch buffer for every reply that follows. Only
+                    // Response is reused as the scratch buffer for every reply that follows. Only
                     // this first value is the model code.
-                    Model = EncoderResources.NormalizeStringResponse(Model);
+                    Response = EncoderResources.NormalizeStringResponse(Response);
                     // Cleared first, so a reply not found in the table does not leave an earlier
                     // match in place.
                     ModelEEPROMClass = null;
                     foreach (EncoderResources.ModelEEPROMClass encoderModel in EncoderResources.ELREVANEncoderModelLookup)
-                        if (encoderModel.MemoryValue.Equals(Model))
+                        if (encoderModel.MemoryValue.Equals(Response))
                         {
                             ModelEEPROMClass = encoderModel;
                             break;
@@ -544,10 +544,10 @@ namespace PriveTix
                     }
                     
                     //datecode
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_date_code, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_date_code, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    DateCode = EncoderResources.NormalizeStringResponse(Model);
+                    DateCode = EncoderResources.NormalizeStringResponse(Response);
                     // "FFFF" is treated as an unwritten date code and replaced by "0000". Callers
                     // therefore see "0000" for both "never written" and the constructor default.
                     if (DateCode.Equals("FFFF", StringComparison.InvariantCultureIgnoreCase))
@@ -557,83 +557,83 @@ namespace PriveTix
                         DateCode = "0000";
                     }
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_rev, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_rev, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    ProgrammedRevision = EncoderResources.NormalizeStringResponse(Model);
+                    ProgrammedRevision = EncoderResources.NormalizeStringResponse(Response);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_GUI, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_GUI, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    GUIVersion = EncoderResources.NormalizeStringResponse(Model);
+                    GUIVersion = EncoderResources.NormalizeStringResponse(Response);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_factory, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_factory, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Factory = EncoderResources.NormalizeStringResponse(Model);
+                    Factory = EncoderResources.NormalizeStringResponse(Response);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_reshi, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_reshi, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
                     // Resolution is stored as two hex bytes, high then low. For example, "10" and
                     // "00" give 0x10 << 8 + 0x00 = 4096. The high byte must be read first because
                     // the low byte is added to it.
-                    Resolution = (int.Parse(EncoderResources.NormalizeStringResponse(Model), NumberStyles.HexNumber)) << 8;
+                    Resolution = (int.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber)) << 8;
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_reslo, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_reslo, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Resolution += int.Parse(EncoderResources.NormalizeStringResponse(Model), NumberStyles.HexNumber);
+                    Resolution += int.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_poles, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_poles, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Poles = int.Parse(EncoderResources.NormalizeStringResponse(Model), NumberStyles.HexNumber);
+                    Poles = int.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_resflags, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_resflags, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Direction = int.Parse(EncoderResources.NormalizeStringResponse(Model), NumberStyles.HexNumber);
+                    Direction = int.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber);
                     // The stored flag is inverted: 0 becomes Direction 1, and any non-zero value
                     // becomes Direction 0.
                     if (Direction == 0) Direction = 1; else Direction = 0;
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.Get_port_A, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.Get_port_A, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    portAInt = int.Parse(EncoderResources.NormalizeStringResponse(Model), NumberStyles.HexNumber);
+                    portAInt = int.Parse(EncoderResources.NormalizeStringResponse(Response), NumberStyles.HexNumber);
                     // Port A is rendered as binary and left-padded to 8 digits, so character 0 is
                     // bit 7 and character 7 is bit 0. For example, 0x41 gives "01000001", so U =
                     // bit 0 = 1, V = bit 7 = 0, W = bit 6 = 1.
-                    Model = Convert.ToString(portAInt, 2).ToString();
-                    for (int ctr = Model.Length; ctr < 8; ctr++)
-                        Model = "0" + Model;
-                    U = int.Parse(Model.Substring(7, 1));
-                    V = int.Parse(Model.Substring(0, 1));
-                    W = int.Parse(Model.Substring(1, 1));
+                    Response = Convert.ToString(portAInt, 2);
+                    for (int ctr = Response.Length; ctr < 8; ctr++)
+                        Response = "0" + Response;
+                    U = int.Parse(Response.Substring(7, 1));
+                    V = int.Parse(Response.Substring(0, 1));
+                    W = int.Parse(Response.Substring(1, 1));
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_enabled_checks, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_enabled_checks, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Model = EncoderResources.NormalizeStringResponse(Model);
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_stored_errors, ref Errors);
+                    Response = EncoderResources.NormalizeStringResponse(Response);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_stored_errors, ref StoredErrors);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Errors = EncoderResources.NormalizeStringResponse(Errors);
+                    StoredErrors = EncoderResources.NormalizeStringResponse(StoredErrors);
                     _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_blocking_errors, ref BlockingErrors);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
                     BlockingErrors = EncoderResources.NormalizeStringResponse(BlockingErrors);
-                    // The enabled-check mask is passed through Model. The three replies must all
+                    // The enabled-check mask is passed through Response. The three replies must all
                     // be read before decoding. Parse problems are reported in ReceivedData, not in
                     // ErrorMessage.
-                    this.Errors = DecodeErrorData(Model, Errors, BlockingErrors, out ReceivedData);
+                    this.Errors = DecodeErrorData(Response, StoredErrors, BlockingErrors, out ReceivedData);
 
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_program_date, ref Model);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1333.EEPROM.EE_get_program_date, ref Response);
                     if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    Model = EncoderResources.NormalizeStringResponse(Model);
-                    ProgramDate = EncoderResources.DecodeDateString(Model, out ReceivedData);
+                    Response = EncoderResources.NormalizeStringResponse(Response);
+                    ProgramDate = EncoderResources.DecodeDateString(Response, out ReceivedData);
 
                     //set update available using the hex file next to the calling executable
                     if (int.Parse(this.ProgrammedRevision, NumberStyles.HexNumber) < int.Parse(GetFileRevision(out ReceivedData), NumberStyles.HexNumber))
@@ -722,7 +722,7 @@ namespace PriveTix
 
                 bootloaderDir = "bootloader";
                 programmerFilepath = bootloaderDir + @"\" + "An1310cl.exe";
-                loadableHexPath = string.Format(@"bootloader\loadable.hex");
+                loadableHexPath = @"bootloader\loadable.hex";
                 string enFile = Path.Combine(curr_dir, EncoderResources.ELREVAN1333_Hex_Location, ELREVAN1333FirmwareFile);
                 string decFile = Path.Combine(curr_dir, loadableHexPath);
                 // The encrypted firmware is decrypted to bootloader\loadable.hex, the fixed name
@@ -828,7 +828,6 @@ namespace PriveTix
         {
             bool noErrors;
             string ReceivedData = string.Empty;
-            string resultCheck = string.Empty;
             string modelNumberForEEPROM = string.Empty;
             string encoderTypeForEEPROM = string.Empty;
             int attempts = 0;
@@ -982,19 +981,19 @@ namespace PriveTix
                         throw new FTDIResources.FTDIException(_ftdiStatus);
                     if (EncoderResources.NormalizeStringResponse(tmpAoData).Equals(EncoderResources.ELREVAN1333.EEPROM.Position_ready))
                     {
-                        for (int ctr = 0; ctr < (128); ctr++)
+                        for (int ctr = 0; ctr < 128; ctr++)
                         {
                             // Sample addresses step by 2 (0x00, 0x02 … 0xFE) because each value is
                             // two bytes long. "j03" reads coarse samples and "j04" reads fine
                             // samples.
                             resultAddress = string.Format("{0:X2}", ctr * 2);
                             //coarse values
-                            _ftdiStatus = FTDI_WriteReadExisting(("j03" + resultAddress + "02"), ref tmpAoData);
+                            _ftdiStatus = FTDI_WriteReadExisting("j03" + resultAddress + "02", ref tmpAoData);
                             if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                                 throw new FTDIResources.FTDIException(_ftdiStatus);
                             Ao.CoarseWave.Add(int.Parse(tmpAoData, NumberStyles.HexNumber));
                             //fine values
-                            _ftdiStatus = FTDI_WriteReadExisting(("j04" + resultAddress + "02"), ref tmpAoData);
+                            _ftdiStatus = FTDI_WriteReadExisting("j04" + resultAddress + "02", ref tmpAoData);
                             if (_ftdiStatus != FTDI.FT_STATUS.FT_OK)
                                 throw new FTDIResources.FTDIException(_ftdiStatus);
                             Ao.FineWave.Add(int.Parse(tmpAoData, NumberStyles.HexNumber));
@@ -1129,8 +1128,7 @@ namespace PriveTix
                     // again.
                     FTDIDevice.Close();
                     System.Threading.Thread.Sleep(EncoderResources.ELREVAN1333.PowerOnTime);
-                    FTDI.FT_STATUS _ftdiStatus2;
-                    noErrors = CheckConnection(out ErrorMessage, out _ftdiStatus2);
+                    noErrors = CheckConnection(out ErrorMessage, out _);
                 }
                 else
                     FTDIDevice.Close();
@@ -1226,16 +1224,16 @@ namespace PriveTix
 
             string curr_dir;
             string hexFileLocation;
-            string hexFileNameExtention;
+            string hashedHexFileName;
             string fullHexFilePath;
             string decryptedHexFilePath;
             string[] fileData = null;
 
             curr_dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             hexFileLocation = EncoderResources.ELREVAN1333_Hex_Location;
-            hexFileNameExtention = CryptoResources.GetHashedHexFile(EncoderResources.ELREVAN1333.DefaultHexFile);
+            hashedHexFileName = CryptoResources.GetHashedHexFile(EncoderResources.ELREVAN1333.DefaultHexFile);
 
-            fullHexFilePath = Path.Combine(curr_dir, hexFileLocation, hexFileNameExtention);
+            fullHexFilePath = Path.Combine(curr_dir, hexFileLocation, hashedHexFileName);
             decryptedHexFilePath = Path.Combine(curr_dir, hexFileLocation, "loadable.hex");
             
             if (File.Exists(fullHexFilePath))
