@@ -225,8 +225,8 @@ namespace PriveTix
         /// <returns>Connection status</returns>
         public bool FindEncoders(string FTDI_Serial_Number, out string ErrorMessage)
         {
-            string eeModel;
-            string write_string = string.Empty;
+            string calibMessage;
+            string response = string.Empty;
             FTDI.FT_STATUS ftStatus;
             int counter = 0;
 
@@ -251,8 +251,8 @@ namespace PriveTix
             else
             {
                 // Get COM Port
-                ftStatus = FTDIDevice.GetCOMPort(out write_string);
-                ComPort = write_string;
+                ftStatus = FTDIDevice.GetCOMPort(out response);
+                ComPort = response;
 
                 // Check if encoder responds
                 do
@@ -260,10 +260,10 @@ namespace PriveTix
                     // Up to ConnectionAttemptsLimit + 1 tries are made to enter calibration mode
                     // and read the device ID. A mismatch closes the port and clears the flag, so
                     // the next try starts fresh.
-                    if (SetCalibMode(out eeModel))
+                    if (SetCalibMode(out calibMessage))
                     {
-                        ftStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_dev, ref write_string);
-                        if (EncoderResources.NormalizeStringResponse(write_string).Equals(EncoderResources.ELREVAN1131.DeviceID))
+                        ftStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_dev, ref response);
+                        if (EncoderResources.NormalizeStringResponse(response).Equals(EncoderResources.ELREVAN1131.DeviceID))
                             EncoderConnected = true;
                         else
                         {
@@ -277,7 +277,7 @@ namespace PriveTix
                     {
                         if (FTDIDevice.IsOpen)
                             FTDIDevice.Close();
-                        ErrorMessage = "Problem setting calibration mode.\n" + eeModel;
+                        ErrorMessage = "Problem setting calibration mode.\n" + calibMessage;
                     }
                 } while (counter++ < EncoderResources.ELREVAN1131.ConnectionAttemptsLimit && !EncoderConnected);
             }
@@ -503,10 +503,10 @@ namespace PriveTix
         private bool GetData(out string ErrorMessage)
         {
             var _ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
-            string eeModel;
+            string calibMessage;
             string response = string.Empty;
-            string response2 = string.Empty;
-            string response3 = string.Empty;
+            string storedErrors = string.Empty;
+            string blockingErrors = string.Empty;
             int UVW;
             bool success = true;
 
@@ -515,7 +515,7 @@ namespace PriveTix
             // date code is reached leaves the same marker as a blank part.
             DateCode = "FFFF";
 
-            if (SetCalibMode(out eeModel))
+            if (SetCalibMode(out calibMessage))
             {
                 try
                 {
@@ -609,7 +609,7 @@ namespace PriveTix
                     // bit first. U is bit 0, V is bit 7 and W is bit 6. For example, 0x41 gives
                     // "01000001", so U = 1, V = 0, W = 1.
                     UVW = int.Parse(EncoderResources.NormalizeStringResponse(response), NumberStyles.HexNumber);
-                    response = Convert.ToString(UVW, 2).ToString();
+                    response = Convert.ToString(UVW, 2);
                     // Padding is needed because Convert.ToString drops leading zeros, and the
                     // fixed indexes below assume exactly 8 characters.
                     for (int i = response.Length; i < 8; i++)
@@ -622,17 +622,17 @@ namespace PriveTix
                     if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
                     response = EncoderResources.NormalizeStringResponse(response);
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_get_stored_errors, ref response2);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_get_stored_errors, ref storedErrors);
                     if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    response2 = EncoderResources.NormalizeStringResponse(response2);
-                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_get_blocking_errors, ref response3);
+                    storedErrors = EncoderResources.NormalizeStringResponse(storedErrors);
+                    _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_get_blocking_errors, ref blockingErrors);
                     if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    response3 = EncoderResources.NormalizeStringResponse(response3);
+                    blockingErrors = EncoderResources.NormalizeStringResponse(blockingErrors);
                     // The "out _" discard means a bad flag response gives all-false Errors without
                     // failing GetData.
-                    Errors = DecodeErrorData(response, response2, response3, out _);
+                    Errors = DecodeErrorData(response, storedErrors, blockingErrors, out _);
 
 
                     _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.EE_get_program_date, ref response);
@@ -677,7 +677,7 @@ namespace PriveTix
         /// <returns>Programming Success</returns>
         public bool Program(int resolution, int poles, int direction, out string ErrorMessage, bool WriteEEPROM, string guiVersion)
         {
-            bool success, filesSame;
+            bool success, filesPresent;
             Process bootloader;
             string starter, bootloaderFolder, hexFile, arguments;
             string[] files;
@@ -696,7 +696,7 @@ namespace PriveTix
             {
                 result_code = 0;
                 ErrorMessage = "";
-                filesSame = true;
+                filesPresent = true;
                 success = false;
 
                 // The firmware image is chosen by resolution, poles and direction. For example,
@@ -729,7 +729,7 @@ namespace PriveTix
                 //Bootloader
                 bootloaderFolder = "bootloader";
                 string an1310clImportFile = $"{bootloaderFolder}\\An1310cl.exe";
-                hexFile = string.Format(@"bootloader\loadable.hex");
+                hexFile = @"bootloader\loadable.hex";
 
                 var currentEncoderHexFile = Path.Combine(starter, EncoderResources.ELREVAN1131_Hex_Location, hexFileName);
                 var unhashedEncoderHexFile = Path.Combine(starter, hexFile);
@@ -746,13 +746,13 @@ namespace PriveTix
                 foreach (string file in files)
                 {
                     if (!File.Exists(starter + "\\" + bootloaderFolder + "\\" + file))
-                        filesSame = false;
+                        filesPresent = false;
                 }
                 if (!File.Exists(starter + "\\" + hexFile))
-                    filesSame = false;
+                    filesPresent = false;
 
                 // if all files are present, start upgrade program
-                if (filesSame)
+                if (filesPresent)
                 {
                     bootloader = new Process();
                     bootloader.StartInfo.CreateNoWindow = true;
@@ -959,7 +959,6 @@ namespace PriveTix
             bool success = false;
             string response = string.Empty;
             FTDI.FT_STATUS _ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
-            success = false;
             ErrorMessage = "Error verifying programming";
 
             // Any calibration-mode error text is replaced on success or failure by later steps, so
@@ -994,12 +993,12 @@ namespace PriveTix
             ErrorMessage = string.Empty;
             FTDI.FT_STATUS _ftdiStatus;
             string response = string.Empty;
-            string enc_mode = string.Empty;
+            string calibMessage = string.Empty;
             int failsafeCoarseCounter = 0;
             var output = new EncoderResources.ResidualValues();
             output.Coarse = 0;
 
-            if (SetCalibMode(out enc_mode))
+            if (SetCalibMode(out calibMessage))
             {
                 try
                 {
@@ -1069,7 +1068,7 @@ namespace PriveTix
         {
             EncoderResources.Ao output;
             string response = string.Empty;
-            string enc_mode = string.Empty;
+            string calibMessage = string.Empty;
             string addressToCheck = string.Empty;
             FTDI.FT_STATUS _ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
             ErrorMessage = "";
@@ -1079,7 +1078,7 @@ namespace PriveTix
             output.CoarseWave = new List<int>();
             output.FineWave = new List<int>();
 
-            if (SetCalibMode(out enc_mode))
+            if (SetCalibMode(out calibMessage))
             {
                 try
                 {
@@ -1095,9 +1094,9 @@ namespace PriveTix
                     _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.Read_residual, ref response);
                     if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
-                    // Purge mask 1 clears the receive buffer. This drops leftover bytes from the
-                    // acquisition commands so the position-ready reply is read alone.
-                    _ftdiStatus = FTDIDevice.Purge(1);
+                    // Clearing the receive buffer drops leftover bytes from the acquisition
+                    // commands so the position-ready reply is read alone.
+                    _ftdiStatus = FTDIDevice.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
                     if (_ftdiStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(_ftdiStatus);
                     _ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN1131.EEPROM.Get_position_ready, ref response);
@@ -1426,7 +1425,7 @@ namespace PriveTix
             string hexLocation;
             string hexFileName;
             string defaultFile;
-            string[] _hexFile = null;
+            string[] hexFileLines = null;
 
             // The default firmware image is decrypted to loadable.hex in the hex folder. The
             // revision is taken as the two characters after the revision marker on the fifth line
@@ -1442,10 +1441,10 @@ namespace PriveTix
             if (File.Exists(hexFileName))
             {
                 CryptoResources.DecryptFile(hexFileName, defaultFile, EncoderResources.passPhrase, EncoderResources.saltKey);
-                _hexFile = File.ReadAllLines(defaultFile);
+                hexFileLines = File.ReadAllLines(defaultFile);
                 try
                 {
-                    rev = _hexFile[_hexFile.Length - 5].Substring(_hexFile[_hexFile.Length - 5].IndexOf(EncoderResources.ELREVAN1131.EEPROM.EE_firmware_file_revision_location) + EncoderResources.ELREVAN1131.EEPROM.EE_firmware_file_revision_location.Length, 2);
+                    rev = hexFileLines[hexFileLines.Length - 5].Substring(hexFileLines[hexFileLines.Length - 5].IndexOf(EncoderResources.ELREVAN1131.EEPROM.EE_firmware_file_revision_location) + EncoderResources.ELREVAN1131.EEPROM.EE_firmware_file_revision_location.Length, 2);
                     File.Delete(defaultFile);
                 }
                 catch (Exception ex)
