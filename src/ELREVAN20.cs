@@ -26,7 +26,7 @@ namespace PriveTix
         /// <summary>
         /// This always returns an empty string.
         /// </summary>
-        public String FileVersion { get { object dummy; return GetFileRevision(out dummy, ModelEEPROMClass.DefaultHexFile); } }
+        public String FileVersion { get { return GetFileRevision(out _, ModelEEPROMClass.DefaultHexFile); } }
 
         /// <summary>
         /// This tracks whether the encoder has accepted INIT_CAL_MODE on the current instance.
@@ -34,9 +34,9 @@ namespace PriveTix
         private bool _inCalibMode;
         private FTDI FTDIDevice ;
 
-        private String GetFileRevision(out object _dummy,String defaultHexFile)
+        private String GetFileRevision(out String ErrorMessage,String defaultHexFile)
         {
-            _dummy = "";
+            ErrorMessage = "";
             return "";
         }
 
@@ -187,15 +187,15 @@ namespace PriveTix
                             throw new FTDIResources.FTDIException(FTDIstatus);
                     }
                     
-                    byte ByteToWrite, current_resolution_byte;
-                    FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_RESOLUTION, out ErrorMessage, out current_resolution_byte);
+                    byte ByteToWrite, current_byte;
+                    FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_RESOLUTION, out ErrorMessage, out current_byte);
                     if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(FTDIstatus);
 
                     // Only the low nibble holds the resolution code, so the upper four bits are
                     // kept. For example, a stored 0xA3 with a table code of 0x05 is written back
                     // as 0xA5.
-                    ByteToWrite = (byte)(current_resolution_byte & 0xF0); //Keep top nibble the same, mask low nibble
+                    ByteToWrite = (byte)(current_byte & 0xF0); //Keep top nibble the same, mask low nibble
                     // The low nibble is cleared first and then OR-ed with the code of the matching
                     // table entry.
                     foreach (var item in EncoderResources.ELREVAN20.Resolutions)
@@ -208,13 +208,13 @@ namespace PriveTix
                     if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(FTDIstatus);
 
-                    FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_CONTROL_DATA, out ErrorMessage, out current_resolution_byte);
+                    FTDIstatus = ReadEEPROM(EncoderResources.ELREVAN20.EEPROM_CONTROL_DATA, out ErrorMessage, out current_byte);
                     if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(FTDIstatus);
                     // Bit 2 holds the direction, and the other bits are preserved. For example,
                     // 0x0B with direction 1 becomes 0x0F. Direction must be 0 or 1, because larger
                     // values shift into other bits.
-                    ByteToWrite = (byte)((current_resolution_byte & ~0x04) | direction << 2);
+                    ByteToWrite = (byte)((current_byte & ~0x04) | direction << 2);
                     FTDIstatus = WriteEEPROM(EncoderResources.ELREVAN20.EEPROM_CONTROL_DATA, out returnMsg, ByteToWrite);
                     if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(FTDIstatus);
@@ -248,7 +248,7 @@ namespace PriveTix
             if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                 return FTDIstatus;
 
-            FTDIstatus = FTDIDevice.SetCharacters(EncoderResources.ELREVAN20.EventChar, EncoderResources.ELREVAN20.EnableEventChar, EncoderResources.ELREVAN20.ErrorChar, EncoderResources.ELREVAN20.EnableErrorChar); ;
+            FTDIstatus = FTDIDevice.SetCharacters(EncoderResources.ELREVAN20.EventChar, EncoderResources.ELREVAN20.EnableEventChar, EncoderResources.ELREVAN20.ErrorChar, EncoderResources.ELREVAN20.EnableErrorChar);
             if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                 return FTDIstatus;
 
@@ -388,7 +388,7 @@ namespace PriveTix
                         // Only the low nibble is compared, matching how Program writes it. If no
                         // entry matches, QuadResolution keeps its earlier value, which is -1 after
                         // construction.
-                        if ((EEPROM_val & 0x0F) == (byte)item.EepromResolution)
+                        if ((EEPROM_val & 0x0F) == item.EepromResolution)
                             QuadResolution = item.Resolution;
                     }
                     
@@ -397,7 +397,7 @@ namespace PriveTix
                     if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                         throw new FTDIResources.FTDIException(FTDIstatus);
                     // Only bit 2 is read back, so Direction is always 0 or 1.
-                    Direction = (byte)((EEPROM_val & 0x04) >> 2);
+                    Direction = (EEPROM_val & 0x04) >> 2;
                 }
                 catch(Exception ex)
                 {
@@ -444,9 +444,7 @@ namespace PriveTix
             // Chip select is active low. Active writes SPI_CS_LO.
             transmitBuffer[1] = Active ? FTDIResources.FTDIDefines.SPI_CS_LO : FTDIResources.FTDIDefines.SPI_CS_HI;
             transmitBuffer[2] = FTDIResources.FTDIDefines.SPI_PIN_MODES;
-            uint dummy0;
-            byte[] dummy1;
-            return TransmitToFTDI(transmitBuffer, out dummy0, 0, out dummy1);
+            return TransmitToFTDI(transmitBuffer, out _, 0, out _);
         }
 
         /// <summary>
@@ -465,9 +463,7 @@ namespace PriveTix
             // The clock-divide setting is sent before the frequency, so the divisor applies to the
             // 30 MHz base assumed above.
             buffer[0] = FTDIResources.FTDIDefines.SPI_CLK_DIV_DISABLE;
-            uint dummy0;
-            byte[] dummy1;
-            FTDIstatus = TransmitToFTDI(buffer, out dummy0, 0, out dummy1);
+            FTDIstatus = TransmitToFTDI(buffer, out _, 0, out _);
             if (FTDIstatus == FTDI.FT_STATUS.FT_OK)
             {
                 buffer = new byte[3];
@@ -475,7 +471,7 @@ namespace PriveTix
                 // The divisor is sent low byte first, then high byte, after the set-clock command.
                 buffer[1] = (byte)(byte_to_send & 0xFF);
                 buffer[2] = (byte)(byte_to_send >> 8);
-                FTDIstatus = TransmitToFTDI(buffer, out dummy0, 0, out dummy1);
+                FTDIstatus = TransmitToFTDI(buffer, out _, 0, out _);
             }
 
             return FTDIstatus;
@@ -498,9 +494,7 @@ namespace PriveTix
             buffer[0] = FTDIResources.FTDIDefines.MPSSE_CMD_SET_DATA_BITS_LOWBYTE;
             buffer[1] = FTDIResources.FTDIDefines.SPI_PIN_INITIAL_STATES;
             buffer[2] = FTDIResources.FTDIDefines.SPI_PIN_MODES;
-            uint dummy0;
-            byte[] dummy1;
-            FTDIstatus = TransmitToFTDI(buffer, out dummy0, 0, out dummy1);
+            FTDIstatus = TransmitToFTDI(buffer, out _, 0, out _);
 
             return FTDIstatus;
         }
@@ -554,7 +548,7 @@ namespace PriveTix
         {
             FTDI.FT_STATUS FTDIstatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
 
-            byte[] Chipselect_Buffer = new byte[3];
+            byte[] Command_Buffer = new byte[3];
             byte[] Data_Buffer = { DataToWrite };
             byte[] ReturnBuffer = new byte[100];
             UInt32 ByteCount = 0;
@@ -563,12 +557,12 @@ namespace PriveTix
             // sent one byte per SPI transaction.
             ChipSelect(true);
 
-            Chipselect_Buffer[0] = FTDIResources.FTDIDefines.MPSSE_CMD_DATA_BYTES_IN_POS_OUT_NEG_EDGE;
+            Command_Buffer[0] = FTDIResources.FTDIDefines.MPSSE_CMD_DATA_BYTES_IN_POS_OUT_NEG_EDGE;
             // The MPSSE length field is length minus one, so 0x0000 clocks exactly one byte.
-            Chipselect_Buffer[1] = 0x00; //Send 1 byte
-            Chipselect_Buffer[2] = 0x00; //Send 1 byte
+            Command_Buffer[1] = 0x00; //Send 1 byte
+            Command_Buffer[2] = 0x00; //Send 1 byte
 
-            FTDIstatus = TransmitToFTDI(Chipselect_Buffer, out ByteCount, 0, out ReturnBuffer);
+            FTDIstatus = TransmitToFTDI(Command_Buffer, out ByteCount, 0, out ReturnBuffer);
             if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                 return FTDIstatus;
 
@@ -583,18 +577,18 @@ namespace PriveTix
         private FTDI.FT_STATUS FTDI_WriteRead(string DataToWrite, ref string Response)
         {
             FTDI.FT_STATUS FTDIstatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
-            byte[] RB = null;
-            byte[] dummy = System.Text.Encoding.ASCII.GetBytes(DataToWrite);
+            byte[] byteResponse = null;
+            byte[] bytesToWrite = System.Text.Encoding.ASCII.GetBytes(DataToWrite);
             string ReturnValue = null;
 
             //Send command
-            foreach (byte b in dummy)
+            foreach (byte b in bytesToWrite)
             {
-                FTDIstatus = FTDI_WriteRead(b, ref RB);
+                FTDIstatus = FTDI_WriteRead(b, ref byteResponse);
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                     return FTDIstatus;
 
-                ReturnValue += System.Text.Encoding.ASCII.GetString(RB);
+                ReturnValue += System.Text.Encoding.ASCII.GetString(byteResponse);
 
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
                 {
@@ -613,11 +607,10 @@ namespace PriveTix
             ErrorMessage = String.Empty;
             int timeout = 0;
             memoryValue = byte.MaxValue;
-            string dummy;
             
             // Calibration mode is entered here as a precondition for EEPROM access. Its result is
             // ignored, and any failure shows up as bad transfers later.
-            SetCalibMode(out dummy);
+            SetCalibMode(out _);
 
             //Send read EEPROM
             FTDIstatus = FTDI_WriteRead(EncoderResources.ELREVAN20.EEPROM_RD, ref Response);
@@ -726,7 +719,7 @@ namespace PriveTix
 
                 // This is the first data byte after the echo, the high byte. It is shifted up once
                 // the second byte is read.
-                position = (byte)Response[0];
+                position = Response[0];
 
                 FTDIstatus = FTDI_WriteRead(EncoderResources.ELREVAN20.NOP_A5, ref Response);
                 if (FTDIstatus != FTDI.FT_STATUS.FT_OK)
@@ -735,7 +728,7 @@ namespace PriveTix
                 // The position arrives high byte first, then low byte. For example, 0x12 followed
                 // by 0x34 gives 0x1234 = 4660. If the echo never arrived, this is skipped and
                 // position stays -1.
-                position = (Int32)(((UInt32)position << 8) | (byte)Response[0]);
+                position = (Int32)(((UInt32)position << 8) | Response[0]);
             }
 
             return FTDIstatus;
@@ -763,11 +756,10 @@ namespace PriveTix
             byte[] Response = null;
             ErrorMessage = String.Empty;
             int timeout = 0;
-            string dummy;
 
             // Same precondition as ReadEEPROM. The encoder must be in calibration mode before
             // EEPROM_WR is accepted.
-            SetCalibMode(out dummy);
+            SetCalibMode(out _);
 
             //Send write EEPROM
             FTDIstatus = FTDI_WriteRead(EncoderResources.ELREVAN20.EEPROM_WR, ref Response);
