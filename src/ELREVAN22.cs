@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -234,8 +233,6 @@ namespace PriveTix {
             FTDI.FT_STATUS ftdiStatus = FTDI.FT_STATUS.FT_OTHER_ERROR;
             string response;
             string tempResponse = String.Empty;
-            string tempResponse2 = String.Empty;
-            string tempModel = String.Empty;
             bool returnValue = true;
             ErrorMessage = "";
             // "FFFF" is a placeholder that is kept only if the read fails before the date code is
@@ -331,11 +328,11 @@ namespace PriveTix {
                     ftdiStatus = FTDI_WriteReadExisting(EncoderResources.ELREVAN22.EEPROM.EE_get_program_date, ref tempResponse);
                     if (ftdiStatus != FTDI.FT_STATUS.FT_OK) throw new FTDIResources.FTDIException(ftdiStatus);
                     tempResponse = EncoderResources.NormalizeStringResponse(tempResponse);
-                    ProgramDate = EncoderResources.DecodeDateString(tempResponse, out tempResponse2);
+                    ProgramDate = EncoderResources.DecodeDateString(tempResponse, out _);
 
 
                     //compare revisions
-                    if (int.Parse(ProgrammedRevision, NumberStyles.HexNumber) < int.Parse(GetFileRevision(out tempResponse2, ModelEEPROMClass.DefaultHexFile), NumberStyles.HexNumber)) {
+                    if (int.Parse(ProgrammedRevision, NumberStyles.HexNumber) < int.Parse(GetFileRevision(out _, ModelEEPROMClass.DefaultHexFile), NumberStyles.HexNumber)) {
                         UpdateAvailable = true;
                     } else {
                         UpdateAvailable = false;
@@ -415,8 +412,7 @@ namespace PriveTix {
                     FTDIDevice.Close();
                     Thread.Sleep(EncoderResources.ELREVAN22.PowerOnTime);
 
-                    FTDI.FT_STATUS ftdiStatus2;
-                    returnValue = CheckConnection(out ErrorMessage, out ftdiStatus2);
+                    returnValue = CheckConnection(out ErrorMessage, out _);
                 } else {
                     FTDIDevice.Close();
                     Thread.Sleep(EncoderResources.ELREVAN22.DefaultSleepTime);
@@ -483,7 +479,6 @@ namespace PriveTix {
             short tempShort;
             FTDI.FT_STATUS ftdiStatus;
             String response = String.Empty;
-            BitArray TurnsSign = new BitArray(16);  //"byte" representing 16 bits
 
             try {
                 if (EncoderConnected) {
@@ -543,8 +538,7 @@ namespace PriveTix {
                     Thread.Sleep(EncoderResources.ELREVAN22.PowerOnTime);
 
                     int position;
-                    FTDI.FT_STATUS ftdiStatus2;
-                    returnValue = CheckConnection(out ErrorMessage, out ftdiStatus2);
+                    returnValue = CheckConnection(out ErrorMessage, out _);
                     if (returnValue) {
                         string errorMessage;
                         position = GetPosition(out errorMessage);
@@ -923,7 +917,6 @@ namespace PriveTix {
         public bool SetEEPROM(out string ErrorMessage, string model, string factory, string datecode, string gui_ID) {
             bool returnValue;
             String response = String.Empty;
-            String tempResponse = String.Empty;
             string tempModel = String.Empty;
             string tempType = String.Empty;
             string tempProgramDate = String.Empty;
@@ -1007,7 +1000,7 @@ namespace PriveTix {
             ErrorMessage = "";
             string hexrevFound = "00";
             string currentDir;
-            string hexFile;
+            string hexLocation;
             string OriginalHexPath;
             string DecryptedHexPath;
             string[] hexFileLines = null;
@@ -1015,13 +1008,13 @@ namespace PriveTix {
             // Set the path variable
             currentDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             // This is where the original hex files are located.
-            hexFile = EncoderResources.ELREVAN22_Hex_Location;
+            hexLocation = EncoderResources.ELREVAN22_Hex_Location;
             //get the new file hashed name
             string currentHexname = CryptoResources.GetHashedHexFile(HexFile);
             // get the whole path to the original encrypted hex files
-            OriginalHexPath = Path.Combine(currentDir, hexFile, currentHexname);
+            OriginalHexPath = Path.Combine(currentDir, hexLocation, currentHexname);
             // This is the temporary decrypted file location
-            DecryptedHexPath = Path.Combine(currentDir, hexFile, "loadable.hex");
+            DecryptedHexPath = Path.Combine(currentDir, hexLocation, "loadable.hex");
             // A missing hex file gives "00", so every programmed revision compares as up to date.
             if (File.Exists(OriginalHexPath)) {
                 // decrypt the file from the encrypted path to the new plain text decrypted path
