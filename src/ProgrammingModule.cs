@@ -245,7 +245,6 @@ namespace PriveTix
         public bool SetDatecode(out string errorMessage, string dateCode)
         {
             errorMessage = "";
-            FTDI.FT_STATUS status = FTDI.FT_STATUS.FT_OTHER_ERROR;
 
             if (!OpenInitializeDevice(out errorMessage))
             {
@@ -285,7 +284,6 @@ namespace PriveTix
             string datecode = "";
             errorMessage = "";
 
-            FTDI.FT_STATUS status = FTDI.FT_STATUS.FT_OTHER_ERROR;
             // For bytes 0x12 and 0x34 the result is "1234"; a failed read gives "" and its message.
             ProgrammingModuleResources.EEPROM eeprom = GetEEPROM(out errorMessage);
             if (eeprom != null)

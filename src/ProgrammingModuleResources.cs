@@ -127,7 +127,7 @@ namespace PriveTix
             // A buffer shorter than three bytes leaves all fields null instead of throwing.
             if (userAccessArray.Length >= 3)
             {
-            eepromRead.DateHi = userAccessArray[0].ToString("X2"); ;
+            eepromRead.DateHi = userAccessArray[0].ToString("X2");
             eepromRead.DateLo = userAccessArray[1].ToString("X2");
             eepromRead.RTS_CTS = userAccessArray[2].ToString("X2");
             }
